@@ -1,0 +1,9 @@
+using System;
+
+namespace CsvHelper
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class CsvRowAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace LogTransforms
+{
+    public enum EFormatOnlyType
+    {
+        Text = 1
+        , Html
+        , DetailedHtml
+        , EmailBody
+    }
+}

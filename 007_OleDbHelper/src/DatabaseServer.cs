@@ -1,0 +1,7 @@
+namespace OleDbHelper
+{
+    public class DatabaseServerPermissions
+    {
+        public const string Execute = "execute";
+    }
+}
