@@ -1,0 +1,11 @@
+namespace ServiceController
+{
+	/// Startup types WindowsServiceApi.SetStartupType can set.
+	public enum WindowsServiceStartupChangeTypes
+	{
+		Automatic,
+		AutomaticDelayedStart,
+		Manual,
+		Disabled
+	}
+}

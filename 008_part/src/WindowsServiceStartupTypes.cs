@@ -1,0 +1,13 @@
+namespace ServiceController
+{
+	/// Startup types as WindowsServiceApi.GetStartupType reads them.
+	public enum WindowsServiceStartupTypes
+	{
+		Boot,
+		System,
+		Auto,
+		AutoDelayedStart,
+		Manual,
+		Disabled
+	}
+}
