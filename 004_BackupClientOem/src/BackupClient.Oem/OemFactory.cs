@@ -63,7 +63,7 @@ namespace BackupClient.Oem
             string setupConfigFile = Path.Combine(configFolder, "setup.config");
             string profilesDir = Path.Combine(configFolder, "Profiles");
             
-            string projectOemDir = Path.Combine(projectDirectory, new[] { "Source", "OEM", oem.Configuration[0].MfgShortName[0].name, oem.Configuration[0].ProductDir[0].name });
+            string projectOemDir = Path.Combine(new[] { projectDirectory, "Source", "OEM", oem.Configuration[0].MfgShortName[0].name, oem.Configuration[0].ProductDir[0].name });
             string projectOemGuidDir = Path.Combine(projectOemDir, "Guid");
             string projectOemProfilesDir = Path.Combine(projectOemDir, "Profiles");
             string projectOemResDir = Path.Combine(projectOemDir, "Res");
