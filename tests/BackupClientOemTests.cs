@@ -68,6 +68,7 @@ public class BackupClientOemTests : IDisposable
         Assert.Contains(@"<?define oem_license_key = ""SBK7-AC42-9F3D-11E0"" ?>", Read("Config", "setup.config"));
         Assert.Contains(@"<?define cmcServerCanConfigureDevices = ""1"" ?>", Read("Config", "setup.config"));
         Assert.Contains(@"<?define virtualDiskMountServicePort = ""8642"" ?>", Read("Config", "setup.config"));
+        Assert.Contains(@"<?define exchangeSingleMailboxRestoreNumberOfMailboxes = ""10"" ?>", Read("Config", "setup.config"));
         Assert.Contains("GUID_SYS_TYPE_LIBRARY                {0A1B2C3D-0034-4000-8000-000000000034}", Read("Source", "OEM", "Acme Data", "SafeBackup", "Guid", "Guid.h"));
         Assert.Equal(File.ReadAllText(SampleOemXml), Read("Config", "OEM.xml"));
 

@@ -868,7 +868,7 @@ namespace BackupClient.Oem
                 sb.AppendLine(string.Format(@"     <?define virtualMachineReplication = ""{0}"" ?>", BooleanStringToBool(oem.License[0].virtualMachineReplication)));
                 sb.AppendLine(string.Format(@"     <?define virtualMachineSingleFileRestore = ""{0}"" ?>", BooleanStringToBool(oem.License[0].virtualMachineSingleFileRestore)));
                 sb.AppendLine(string.Format(@"     <?define exchangeSingleMailboxRestore = ""{0}"" ?>", BooleanStringToBool(oem.License[0].exchangeSingleMailboxRestore)));
-                sb.AppendLine(string.Format(@"     <?define exchangeSingleMailboxRestoreNumberOfMailboxes = ""{0}"" ?>", BooleanStringToBool(oem.License[0].exchangeSingleMailboxRestoreNumberOfMailboxes)));
+                sb.AppendLine(string.Format(@"     <?define exchangeSingleMailboxRestoreNumberOfMailboxes = ""{0}"" ?>", oem.License[0].exchangeSingleMailboxRestoreNumberOfMailboxes));
                 sb.AppendLine(string.Format(@"     <?define supportTab = ""{0}"" ?>", supportTab));
                 sb.AppendLine(@"</Include>");
                 file.Write(sb.ToString());
