@@ -21,27 +21,6 @@ namespace OleDbHelper
     {
         private const string EmbeddedResourcePath = "res://*/";
 
-        private readonly string providerKey;
-        private readonly string databaseServerKey;
-        private readonly string databaseKey;
-        private readonly bool grantPermissionsOnDatabaseFiles;
-        private readonly string databaseServiceUsername;
-        private readonly string serverDomain;
-        private readonly string serverUsername;
-        private readonly string serverPassword;
-        private readonly ILogger logger;
-
-        private string serverAddress;
-        private string serverAuthentication;
-        private string username;
-        private string password;
-        private string provider;
-        private string databaseName;
-
-        private string securityKey;
-        private string usernameKey;
-        private string passwordKey;
-
         public DataSet GetDataSet()
         {
             DataSet ds = this.GetSchema();
@@ -55,12 +34,7 @@ namespace OleDbHelper
 
                 if (IsSystemTable(tableName) == false)
                 {
-                    string tablename = tableName;
-
-                    if (tablename.IndexOf("[", StringComparison.Ordinal) < 0)
-                    {
-                        tablename = "[" + tablename + "]";
-                    }
+                    string tablename = this.GetEscapedTableName(tableName);
 
                     this.LogSchema("SELECT * FROM " + tablename);
 
@@ -71,6 +45,7 @@ namespace OleDbHelper
                         this.OleDbConnectionString
                         );
 
+                    adapter.TableMappings.Add("Table", tableName);
                     adapter.Fill(ds);
                 }
             }

@@ -173,6 +173,11 @@ namespace OleDbHelper
             return ExecuteSqlReturnString(conn, sql, fieldIndex);
         }
 
+        string ExecuteSqlReturnString(IDbConnection conn, string sql)
+        {
+            return ExecuteSqlReturnString(conn, sql, 0);
+        }
+
         string ExecuteSqlReturnString(IDbConnection conn, string sql, int fieldIndex)
         {
             string result = null;

@@ -736,6 +736,16 @@ namespace OleDbHelper
 			OnDisplayMessage(new MessageEventArgs(message));
 		}
 
+		private string BuildConnectionString()
+		{
+			return BuildConnectionString(true, true);
+		}
+
+		private string BuildConnectionString(bool includeProvider, string databaseName)
+		{
+			return BuildConnectionString(includeProvider, databaseName, true);
+		}
+
 		private string BuildConnectionString(bool includeProvider, bool includeConnectionOptions, bool alwaysIncludeIntegratedSecurity = false)
 		{
 			return BuildConnectionString(includeProvider, DatabaseName, includeConnectionOptions, alwaysIncludeIntegratedSecurity);

@@ -1,0 +1,13 @@
+namespace OleDbHelper
+{
+    using System;
+
+    [Serializable]
+    public class OleDbHelperException : Exception
+    {
+        public OleDbHelperException(string message)
+            : base(message)
+        {
+        }
+    }
+}
