@@ -486,7 +486,7 @@ namespace OleDbHelper
                                     autoIncrementSQLite = autoIncrementSQLiteObject.ToString();
                                 }
 
-                                if (defaultValueObject != DBNull.Value)
+                                if (defaultValueObject != DBNull.Value && defaultValueObject.ToString() != "NULL")
                                 {
                                     defaultValue = defaultValueObject;
                                 }

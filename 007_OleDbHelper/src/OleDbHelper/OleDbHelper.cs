@@ -592,7 +592,7 @@ namespace OleDbHelper
 
                             case "procedures":
                                 using (MySqlDataAdapter mySqlDataAdapter = new MySqlDataAdapter(
-                                    "SELECT ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_SCHEMA=@schemaName",
+                                    "SELECT ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_SCHEMA=@schemaName AND ROUTINE_TYPE='PROCEDURE'",
                                     (MySqlConnection) conn))
                                 {
                                     mySqlDataAdapter.SelectCommand.CommandTimeout = 0;

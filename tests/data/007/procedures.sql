@@ -1,0 +1,5 @@
+DELIMITER $$
+CREATE PROCEDURE count_items()
+BEGIN
+  SELECT COUNT(*) FROM item;
+END$$
