@@ -9,7 +9,6 @@ using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Mapping.Events;
 using GeoJSON.Net.Feature;
 using GeoJSON.Net.Geometry;
-using MelroNor.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -25,7 +24,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using static MelroNor.ImageStream;
-using static MelroNor.ProjectsWindowViewModel;
+using static MelroNor.ProjectsViewModel;
 
 namespace MelroNor
 {

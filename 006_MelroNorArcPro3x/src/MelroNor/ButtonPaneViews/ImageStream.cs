@@ -7,7 +7,6 @@ using ArcGIS.Desktop.Mapping.Events;
 using GeoJSON.Net.Feature;
 using GeoJSON.Net.Geometry;
 using ArcGIS.Core.CIM;
-using MelroNor.ButtonPaneViews;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -19,10 +18,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
-using WatermarkRemove_MGP;
-using Xceed.Wpf.Toolkit;
 using Map = ArcGIS.Desktop.Mapping.Map;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
+using CG = MelroNor;
 using ArcGIS.Desktop.Framework.Contracts;
 
 namespace MelroNor

@@ -12,7 +12,7 @@ namespace MelroNor;
 /// <summary>
 /// Represents the main module class for the MelroNor project.
 /// </summary>
-internal class Module1 : Module
+internal partial class Module1 : Module
 {
     private static Module1 _this;
 

@@ -6,6 +6,7 @@ using System;
 using System.Threading.Tasks;
 using ArcGIS.Desktop.Framework.Dialogs;
 using System.Windows;
+using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
 
 namespace MelroNor
 {
