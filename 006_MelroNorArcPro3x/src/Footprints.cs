@@ -677,7 +677,7 @@ namespace MelroNor
             var startStr = startUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             var endStr = nowUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             return
-                $"{baseUrl}/discovery/v1/search?&collections=imagery&limit={PageSize}&page={page}&datetime={startStr}/{endStr}&maxar_api_key={apiToken}&{bbox}";
+                $"{baseUrl}/discovery/v1/search?&collections=imagery&limit={PageSize}&page={page}&datetime={startStr}/{endStr}&dorlavan_api_key={apiToken}&{bbox}";
         }
 
         private const int MaxFeatures = 10000;
@@ -830,7 +830,7 @@ namespace MelroNor
         private static string BuildOnlineUrl(string baseUrl, string apiToken, string bbox, int startIndex)
         {
             return
-                $"{baseUrl}/streaming/v1/ogc/wfs?service=WFS&request=GetFeature&version=2.0.0&typename=Maxar:FinishedFeature&outputFormat=application/json&count={OnlinePageSize}&startIndex={startIndex}&maxar_api_key={apiToken}&{bbox}";
+                $"{baseUrl}/streaming/v1/ogc/wfs?service=WFS&request=GetFeature&version=2.0.0&typename=Dorlavan:FinishedFeature&outputFormat=application/json&count={OnlinePageSize}&startIndex={startIndex}&dorlavan_api_key={apiToken}&{bbox}";
         }
 
         // Enforces the requested window client-side using the acquisitionDate value.
