@@ -27,7 +27,7 @@ namespace MelroNor
 {
     public class ImageStream
     {
-        public static string BaseUrl = LogInWindowViewModel.BaseURL;
+        public static string BaseUrl => LogInWindowViewModel.BaseURL;
         public static string apiToken;
         private MapView mapView;
         public const double AdditionalImageryScaleThreshold = 50000;
