@@ -24,6 +24,8 @@ namespace Tests
         private readonly string _dir =
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "oledbtests-" + Guid.NewGuid().ToString("N"))).FullName;
 
+        internal string Dir => _dir;
+
         private readonly List<Db> _databases = new List<Db>();
 
         public void Dispose()
@@ -43,14 +45,14 @@ namespace Tests
             return db;
         }
 
-        private Db Sqlite(string name = "shop") =>
+        internal Db Sqlite(string name = "shop") =>
             Track($"provider=sqlite;data source={Path.Combine(_dir, name + ".sqlite")};database={name}");
 
-        private Db MariaDb(string name = null) =>
+        internal Db MariaDb(string name = null) =>
             Track($"provider=mysqlprov;server={MariaDbServer};database={name ?? "oledbhelper_" + Guid.NewGuid().ToString("N")};uid={MariaDbUser};pwd={MariaDbPassword}");
 
         // shop.sql on a new SQLite database
-        private Db SqliteShop()
+        internal Db SqliteShop()
         {
             Db db = Sqlite();
             db.CreateDatabase();
@@ -59,7 +61,7 @@ namespace Tests
         }
 
         // mariadb.sql, its $(DatabaseName) set the way the program prepares scripts, run from another database
-        private Db MariaDbShop(out Db scriptRunner, string outputFile = null)
+        internal Db MariaDbShop(out Db scriptRunner, string outputFile = null)
         {
             Db shop = MariaDb();
             shop.CreateDatabase();
@@ -88,7 +90,7 @@ namespace Tests
 
         private static string[] Names(DataSet ds) => ds.Tables.Cast<DataTable>().Select(x => x.TableName).ToArray();
 
-        private static object[] Column(DataTable table, string column) => table.Rows.Cast<DataRow>().Select(x => x[column]).ToArray();
+        internal static object[] Column(DataTable table, string column) => table.Rows.Cast<DataRow>().Select(x => x[column]).ToArray();
 
         [Fact]
         public void BuildsAndTransformsConnectionStrings()

@@ -78,7 +78,12 @@ namespace OleDbHelper
         {
             bool unitTesting;
             string assemblyLocation = GetAssemblyLocation(out unitTesting);
-            Configuration configSub = OpenConfiguration(assemblyLocation, unitTesting);
+            Configuration configSub;
+            try {
+                configSub = OpenConfiguration(assemblyLocation, unitTesting);
+            } catch (ConfigurationErrorsException) {
+                configSub = OpenConfiguration(assemblyLocation, !unitTesting);
+            }
             ConnectionStringsSection sec2Sub = configSub.ConnectionStrings;
             sec2Sub.ConnectionStrings.Remove(connectionStringSettingName);
             sec2Sub.ConnectionStrings.Add(new ConnectionStringSettings(connectionStringSettingName, ProviderLessConnectionString, ProviderName));

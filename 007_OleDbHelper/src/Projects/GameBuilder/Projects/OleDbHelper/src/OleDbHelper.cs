@@ -524,10 +524,15 @@ namespace OleDbHelper
 				case "System.Boolean":
 				case "System.Byte":
 				case "System.Decimal":
-				case "System.Double":
 				case "System.Int16":
 				case "System.Int32":
 					sqlDataType = "int";
+					break;
+				case "System.Int64":
+					sqlDataType = "bigint";
+					break;
+				case "System.Double":
+					sqlDataType = "float";
 					break;
 				default:
 					sqlDataType = null;
