@@ -11,10 +11,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Common.Configuration
     {
         public ConfigurationElementTypeAttribute(Type configurationType)
         {
-            ConfigurationType = configurationType;
         }
-
-        public Type ConfigurationType { get; }
     }
 
     public interface IConfigurationSource : IDisposable

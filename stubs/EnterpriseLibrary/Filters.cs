@@ -24,12 +24,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging.Filters
 
         public CategoryFilter(string name, ICollection<string> categoryFilters, CategoryFilterMode categoryFilterMode)
         {
-            Name = name;
             this.categoryFilters = categoryFilters;
             this.categoryFilterMode = categoryFilterMode;
         }
-
-        public string Name { get; }
 
         public bool Filter(LogEntry log)
         {

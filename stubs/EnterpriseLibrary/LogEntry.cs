@@ -13,7 +13,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
 
         public string Message { get; set; } = string.Empty;
 
-        public ICollection<string> Categories { get; set; } = new List<string>();
+        public ICollection<string> Categories { get; } = new List<string>();
 
         /// <summary>When the entry was made, in UTC.</summary>
         public DateTime TimeStamp { get; set; } = DateTime.UtcNow;
