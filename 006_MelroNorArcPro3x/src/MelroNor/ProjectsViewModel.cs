@@ -153,6 +153,7 @@ namespace MelroNor
             {
                 MessageBox.Show("No Projects found for your account please create one first", "Projects failure");
             }
+            System.Windows.Input.Mouse.OverrideCursor = null;
 
             
         }

@@ -702,12 +702,14 @@ namespace MelroNor
             Mouse.OverrideCursor = Cursors.Wait;
             if (string.IsNullOrWhiteSpace(Password) || string.IsNullOrWhiteSpace(UserName))
             {
+                Mouse.OverrideCursor = null;
                 ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Please enter a Username and Password.", "Enter MGP Creds", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
             ApiStreamToken = null;
             await GetApiStreamToken();
+            Mouse.OverrideCursor = null;
             
 
             if (ApiStreamToken != null)

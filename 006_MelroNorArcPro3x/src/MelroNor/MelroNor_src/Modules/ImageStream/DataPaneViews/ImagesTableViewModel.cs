@@ -187,6 +187,10 @@ public class ImageLoaderViewModel : PropertyChangedBase
 		};
 		_startOfDay = DateTime.Today;
 		_endOfDay = DateTime.Today.AddHours(23.0).AddMinutes(59.0).AddSeconds(59.0);
+		startDateFilter = _startDate;
+		endDateFilter = _endDate;
+		startOfDayFilter = _startOfDay;
+		endOfDayFilter = _endOfDay;
 	}
 
 	private void ApplyButton()
