@@ -278,7 +278,7 @@ namespace Tests
         {
             Db db = MariaDbShop(out _);
             Assert.Equal(new[] { "count_items" }, db.GetDatabaseProcedures());
-            Assert.Empty(db.GetDatabaseFunctions());
+            Assert.Equal(new[] { "twice" }, db.GetDatabaseFunctions());
             Assert.Equal(new[] { "tr_item_added" }, db.GetTriggers());
             Assert.Equal(new[] { "item.ix_item_name", "tag.label" }, db.GetDatabaseIndexes());
             Assert.Equal(new[] { "tag.fk_tag_item", "tag.label" }, db.GetDatabaseConstraints());
@@ -312,6 +312,9 @@ namespace Tests
             Assert.True(db.DatabaseExists());
             db.CreateTables(ItemSchema());
             Assert.True(db.TableExists("ITEM"));
+            db.ExecuteSql("INSERT INTO item (id, name) VALUES (1, 'pen')");
+            db.RemoveData();
+            Assert.Equal(0L, db.ExecuteSqlScalar("SELECT COUNT(*) FROM item"));
             db.ExecuteSql("CREATE PROCEDURE old_proc() SELECT 1");
             db.AddStoredProcedures(new List<string> { Path.Combine(Data, "procedures.sql") });
             Assert.Equal(new[] { "count_items" }, db.GetDatabaseProcedures());

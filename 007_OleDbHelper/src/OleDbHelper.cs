@@ -832,7 +832,7 @@ namespace OleDbHelper
             {
                 foreach (DataRow row in schemaTable.Rows)
                 {
-                    object name = row["ROUTINE_NAME"];
+                    object name = schemaTable.Columns.Contains("ROUTINE_NAME") ? row["ROUTINE_NAME"] : row["PROCEDURE_NAME"];
 
                     if (name != null)
                     {

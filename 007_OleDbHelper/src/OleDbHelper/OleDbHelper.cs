@@ -564,9 +564,6 @@ namespace OleDbHelper
                     case "mysqlprov":
                         switch (schemaType)
                         {
-                            case "functions":
-                                break;
-
                             case "columns":
                                 using (MySqlDataAdapter mySqlDataAdapter =
                                     new MySqlDataAdapter(
@@ -596,12 +593,14 @@ namespace OleDbHelper
                                 break;
 
                             case "procedures":
+                            case "functions":
                                 using (MySqlDataAdapter mySqlDataAdapter = new MySqlDataAdapter(
-                                    "SELECT ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_SCHEMA=@schemaName AND ROUTINE_TYPE='PROCEDURE'",
+                                    "SELECT ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_SCHEMA=@schemaName AND ROUTINE_TYPE=@routineType",
                                     (MySqlConnection) conn))
                                 {
                                     mySqlDataAdapter.SelectCommand.CommandTimeout = 0;
                                     mySqlDataAdapter.SelectCommand.Parameters.AddWithValue("@schemaName", DatabaseName ?? string.Empty);
+                                    mySqlDataAdapter.SelectCommand.Parameters.AddWithValue("@routineType", schemaType == "procedures" ? "PROCEDURE" : "FUNCTION");
                                     schemaTable = new DataTable();
                                     mySqlDataAdapter.Fill(schemaTable);
                                 }

@@ -33,7 +33,7 @@ namespace OleDbHelper
 
 		public bool DatabaseFileExists(string filePathName)
 		{
-			switch (Provider)
+			switch (Provider.ToLower())
 			{
 				case "sqlite":
 					return File.Exists(filePathName);
@@ -57,7 +57,7 @@ namespace OleDbHelper
 
 		public bool DatabaseFolderExists(string folderPath)
 		{
-			switch (Provider)
+			switch (Provider.ToLower())
 			{
 				case "sqlite":
 					return Directory.Exists(folderPath);
@@ -300,7 +300,7 @@ namespace OleDbHelper
 
 					string pkValue = EscapeSqlString(dr[allowDbNullColumnName].ToString());
 
-					string sql = "DELETE FROM " + tbl.TableName + " WHERE [" + allowDbNullColumnName + "] = " + delimiter + pkValue + delimiter;
+					string sql = "DELETE FROM " + tbl.TableName + " WHERE " + GetEscapedTableName(allowDbNullColumnName) + " = " + delimiter + pkValue + delimiter;
 
 					ExecuteSql(sql);
 				}
