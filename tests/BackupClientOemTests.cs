@@ -94,6 +94,7 @@ public class BackupClientOemTests : IDisposable
         OemFactory.Configure(SampleOemXml, projectDirectory);
 
         Assert.False(File.Exists(Path.Combine(profiles, "old.ini")));
+        Assert.False(File.GetAttributes(Path.Combine(profiles, "sbkconfig.ini")).HasFlag(FileAttributes.ReadOnly));
         Assert.Contains(@"<?define virtualDiskMountServicePort = ""9000"" ?>", Read("Config", "setup.config"));
         Assert.Equal("1", new IniReader(Path.Combine(profiles, "sbkconfig.ini")).ReadString("configuration", "CMCDeviceControl", defaultValue: ""));
     }

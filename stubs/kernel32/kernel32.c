@@ -5,7 +5,8 @@
  * Built by kernel32.csproj with the machine's C compiler into libkernel32.so, which Mono loads for
  * KERNEL32.DLL through the dllmap in INIReader.dll.config.
  * As on Windows: section and key names match without regard to case, a missing file or section is
- * created on write, other lines are kept, and '\' in a file name is a path separator.
+ * created on write, other lines are kept, quotation marks around a value read are dropped, and
+ * '\' in a file name is a path separator.
  */
 #include <ctype.h>
 #include <stdio.h>
@@ -138,7 +139,13 @@ static const char *find_value(const ini_t *ini, const char *app, const char *key
     if (line < 0) return NULL;
     value = strchr(ini->line[line], '=') + 1;
     *len = strlen(value);
-    return trim(value, len);
+    value = trim(value, len);
+    /* as on Windows, quotation marks around the value are dropped */
+    if (*len >= 2 && (*value == '"' || *value == '\'') && value[*len - 1] == *value) {
+        value++;
+        *len -= 2;
+    }
+    return value;
 }
 
 static int add_section(ini_t *ini, const char *app)
@@ -165,9 +172,10 @@ int GetPrivateProfileStringA(const char *app, const char *key, const char *def, 
     load(file, &ini);
     value = find_value(&ini, app, key, &len);
     if (!value) {
+        /* as on Windows, the default's trailing blanks are dropped */
         value = def ? def : "";
         len = strlen(value);
-        value = trim(value, &len);
+        while (len && value[len - 1] == ' ') len--;
     }
     if (len > (size_t)size - 1) len = size - 1;
     memcpy(buffer, value, len);
