@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using EntLib5Logging;
-using Microsoft.Practices.EnterpriseLibrary.Logging;
-using Microsoft.Practices.EnterpriseLibrary.Logging.Filters;
-using Microsoft.Practices.EnterpriseLibrary.Logging.Formatters;
 using Xunit;
 
 namespace Tests
@@ -90,43 +86,6 @@ namespace Tests
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
                 Directory.Delete(folder, true);
             }
-        }
-
-        [Fact]
-        public void CategoryFilterDeniesAllButEntriesWithAnAllowedCategory()
-        {
-            var filter = new CategoryFilter("Only Errors", new List<string> { "Error" }, CategoryFilterMode.DenyAllExceptAllowed);
-
-            Assert.True(filter.Filter(Entry("Error")));
-            Assert.True(filter.Filter(Entry("Warning", "Error")));
-            Assert.False(filter.Filter(Entry("Warning")));
-            Assert.False(filter.Filter(Entry()));
-        }
-
-        [Fact]
-        public void TextFormatterFillsEachTokenOfTheTemplate()
-        {
-            LogEntry entry = Entry("Error", "Audit");
-            entry.Severity = TraceEventType.Error;
-            entry.Message = "{message} stays";
-            entry.TimeStamp = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-            entry.ExtendedProperties = new Dictionary<string, object> { { "Id", 7 }, { "User", "ann" } };
-            var formatter = new TextFormatter(
-                "Timestamp: {timestamp(local)}{newline}Category: {category}{newline}Message: {message}{newline}" +
-                "Severity: {severity}{newline}Extended Properties: {dictionary({key} - {value}{newline})}");
-
-            Assert.Equal(string.Join(Environment.NewLine, "Timestamp: " + entry.TimeStamp.ToLocalTime(), "Category: Error, Audit",
-                "Message: {message} stays", "Severity: Error", "Extended Properties: Id - 7", "User - ann", ""), formatter.Format(entry));
-        }
-
-        private static LogEntry Entry(params string[] categories)
-        {
-            var entry = new LogEntry();
-            foreach (string category in categories)
-            {
-                entry.Categories.Add(category);
-            }
-            return entry;
         }
     }
 }

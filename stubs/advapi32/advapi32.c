@@ -26,9 +26,6 @@
 #define ERROR_DATABASE_DOES_NOT_EXIST 1065
 #define RPC_S_SERVER_UNAVAILABLE 1722
 
-#define SERVICE_WIN32_OWN_PROCESS 0x10
-#define SERVICE_ERROR_NORMAL 1
-
 typedef uint16_t wchar;
 typedef uint32_t DWORD;
 typedef int BOOL;
@@ -42,9 +39,7 @@ typedef struct {
 
 enum kind { MANAGER = 0x5C4D, SERVICE = 0x5E4F, TOKEN = 0x70C3 };
 
-typedef struct { enum kind kind; char *name, *path, *user; DWORD start; } handle_t;
-
-static __thread handle_t *impersonated;
+typedef struct { enum kind kind; char *path, *user; DWORD start; } handle_t;
 
 static BOOL fail(int code) { errno = code; return 0; }
 
@@ -139,7 +134,6 @@ void *OpenServiceW(void *manager, const wchar *service, DWORD desired)
         if (i < 4 || wanted == NULL || strcasecmp(field[0], wanted)) continue;
         h = calloc(1, sizeof *h);
         h->kind = SERVICE;
-        h->name = strdup(field[0]);
         h->path = strdup(field[1]);
         h->start = (DWORD)strtoul(field[2], NULL, 10);
         h->user = strdup(field[3]);
@@ -153,25 +147,16 @@ void *OpenServiceW(void *manager, const wchar *service, DWORD desired)
 BOOL QueryServiceConfigW(void *service, QUERY_SERVICE_CONFIGW *config, DWORD size, DWORD *needed)
 {
     handle_t *s = valid(service, SERVICE);
-    size_t path, user, name;
     wchar *p;
     if (s == NULL) return fail(ERROR_INVALID_HANDLE);
-    path = widen(s->path, NULL);
-    user = widen(s->user, NULL);
-    name = widen(s->name, NULL);
-    /* strings follow the structure: path, load order group "", dependencies "\0\0", user, display name */
-    *needed = (DWORD)(sizeof *config + (path + 1 + 2 + user + name) * sizeof(wchar));
+    /* only what part 008 reads is filled: start type, and the binary path and logon user, which follow the structure */
+    *needed = (DWORD)(sizeof *config + (widen(s->path, NULL) + widen(s->user, NULL)) * sizeof(wchar));
     if (config == NULL || size < *needed) return fail(ERROR_INSUFFICIENT_BUFFER);
     memset(config, 0, sizeof *config);
-    config->dwServiceType = SERVICE_WIN32_OWN_PROCESS;
     config->dwStartType = s->start;
-    config->dwErrorControl = SERVICE_ERROR_NORMAL;
     p = (wchar *)(config + 1);
     config->lpBinaryPathName = p; p += widen(s->path, p);
-    config->lpLoadOrderGroup = p; *p++ = 0;
-    config->lpDependencies = p; *p++ = 0; *p++ = 0;
-    config->lpServiceStartName = p; p += widen(s->user, p);
-    config->lpDisplayName = p; widen(s->name, p);
+    config->lpServiceStartName = p; widen(s->user, p);
     return 1;
 }
 
@@ -180,7 +165,7 @@ BOOL CloseServiceHandle(void *handle)
     handle_t *h = valid(handle, MANAGER) ? handle : valid(handle, SERVICE);
     if (h == NULL) return fail(ERROR_INVALID_HANDLE);
     h->kind = 0;
-    free(h->name); free(h->path); free(h->user);
+    free(h->path); free(h->user);
     free(h);
     return 1;
 }
@@ -188,10 +173,8 @@ BOOL CloseServiceHandle(void *handle)
 BOOL LogonUserW(const wchar *user, const wchar *domain, const wchar *password, DWORD type, DWORD provider, void **token)
 {
     handle_t *h = calloc(1, sizeof *h);
-    (void)password; (void)type; (void)provider;
+    (void)user; (void)domain; (void)password; (void)type; (void)provider;
     h->kind = TOKEN;
-    h->user = narrow(user);
-    h->name = narrow(domain);
     *token = h;
     return 1;
 }
@@ -200,13 +183,11 @@ BOOL ImpersonateLoggedOnUser(void *token)
 {
     handle_t *t = valid(token, TOKEN);
     if (t == NULL) return fail(ERROR_INVALID_HANDLE);
-    impersonated = t;
     return 1;
 }
 
 BOOL RevertToSelf(void)
 {
-    impersonated = NULL;
     return 1;
 }
 
@@ -214,9 +195,7 @@ BOOL CloseHandle(void *handle)
 {
     handle_t *t = valid(handle, TOKEN);
     if (t == NULL) return fail(ERROR_INVALID_HANDLE);
-    if (impersonated == t) impersonated = NULL;
     t->kind = 0;
-    free(t->user); free(t->name);
     free(t);
     return 1;
 }

@@ -1,7 +1,6 @@
 /*
- * Stand-in for the KERNEL32.DLL private-profile (INI file) functions that INIReader.NativeMethods
- * imports: GetPrivateProfileIntA, GetPrivateProfileStringA, GetPrivateProfileSectionNamesA,
- * WritePrivateProfileStringA and WritePrivateProfileSectionA.
+ * Stand-in for the KERNEL32.DLL private-profile (INI file) functions that IniReader calls
+ * through INIReader.NativeMethods: GetPrivateProfileStringA and WritePrivateProfileStringA.
  * Built by kernel32.csproj with the machine's C compiler into libkernel32.so, which Mono loads for
  * KERNEL32.DLL through the dllmap in INIReader.dll.config.
  * As on Windows: section and key names match without regard to case, a missing file or section is
@@ -184,47 +183,6 @@ int GetPrivateProfileStringA(const char *app, const char *key, const char *def, 
     return (int)len;
 }
 
-int GetPrivateProfileIntA(const char *app, const char *key, int def, const char *file)
-{
-    ini_t ini;
-    size_t len;
-    const char *value;
-    load(file, &ini);
-    value = find_value(&ini, app, key, &len);
-    if (value) def = (int)strtol(value, NULL, 10);
-    release(&ini);
-    return def;
-}
-
-int GetPrivateProfileSectionNamesA(char *buffer, int size, const char *file)
-{
-    ini_t ini;
-    size_t len;
-    const char *name;
-    int i, n = 0;
-    if (size < 2) {
-        if (size == 1) buffer[0] = 0;
-        return 0;
-    }
-    load(file, &ini);
-    for (i = 0; i < ini.count; i++) {
-        if (!(name = section_name(ini.line[i], &len))) continue;
-        if (n + (int)len + 2 > size) {
-            /* as on Windows: the last name is cut, two NULs end the list and the result is size - 2 */
-            memcpy(buffer + n, name, size - 2 - n);
-            n = size - 2;
-            buffer[n + 1] = 0;
-            break;
-        }
-        memcpy(buffer + n, name, len);
-        n += len;
-        buffer[n++] = 0;
-    }
-    buffer[n] = 0;
-    release(&ini);
-    return n;
-}
-
 int WritePrivateProfileStringA(const char *app, const char *key, const char *value, const char *file)
 {
     ini_t ini;
@@ -251,20 +209,5 @@ int WritePrivateProfileStringA(const char *app, const char *key, const char *val
         while (line > section + 1 && ini.line[line - 1][0] == 0) line--;
         insert_line(&ini, line, key_line(key, strlen(key), value));
     }
-    return save_and_release(file, &ini);
-}
-
-int WritePrivateProfileSectionA(const char *app, const char *lines, const char *file)
-{
-    ini_t ini;
-    int section, at;
-    load(file, &ini);
-    section = find_section(&ini, app);
-    if (section < 0)
-        section = add_section(&ini, app);
-    else
-        erase_lines(&ini, section + 1, section_end(&ini, section));
-    for (at = section + 1; *lines; lines += strlen(lines) + 1)
-        insert_line(&ini, at++, strdup(lines));
     return save_and_release(file, &ini);
 }
