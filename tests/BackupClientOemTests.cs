@@ -61,7 +61,7 @@ public class BackupClientOemTests : IDisposable
         Assert.Contains(@" FILEVERSION    7,2,1234", Read("Config", "Res", "OEMVer.rc"));
         Assert.Contains(@"""CompanyName"",     ""Acme Data Systems Ltd.""", Read("Config", "Res", "OEMVer.rc"));
         Assert.Contains(@"""SBK7-AC42-9F3D-11E0"",    // default keycode", Read("Config", "OEMData.c"));
-        Assert.Contains(@"0x00000003,    // language map", Read("Config", "OEMData.c"));
+        Assert.Contains(@"0x00000007,    // language map", Read("Config", "OEMData.c"));
         Assert.Contains(@"macro    options=""0x000000FF""", Read("Config", "sbxxcor.inc"));
         Assert.Contains("1036=Français", Read("Config", "setup.inf"));
         Assert.Contains(@"source=""https://download.acme.example/sbk/7.2""", Read("Config", "setup.inf"));

@@ -374,58 +374,58 @@ namespace BackupClient.Oem
                 {
                     case "DEU":
                         enableGerman = "yes";
-                        languageSupportMap |= 0x2;
+                        languageSupportMap |= 1 << 0x2;
                         break;
                     case "ENU":
                         enableEnglish = "yes";
-                        languageSupportMap |= 0x0;
+                        languageSupportMap |= 1 << 0x0;
                         break;
                     case "ESN":
                         enableSpanish = "yes";
-                        languageSupportMap |= 0x4;
+                        languageSupportMap |= 1 << 0x4;
                         break;
                     case "FRA":
                         enableFrench = "yes";
-                        languageSupportMap |= 0x1;
+                        languageSupportMap |= 1 << 0x1;
                         break;
                     case "ITA":
                         enableItalian = "yes";
-                        languageSupportMap |= 0x3;
+                        languageSupportMap |= 1 << 0x3;
                         break;
                     case "JPN":
                         enableJapanese = "yes";
-                        languageSupportMap |= 0x5;
+                        languageSupportMap |= 1 << 0x5;
                         break;
                     case "KOR":
                         enableKorean = "yes";
-                        languageSupportMap |= 0x6;
+                        languageSupportMap |= 1 << 0x6;
                         break;
                     case "CHT":
                         enableTraditionalChinese = "yes";
-                        languageSupportMap |= 0x8;
+                        languageSupportMap |= 1 << 0x8;
                         break;
                     case "CHS":
                         enableSimplifiedChinese = "yes";
-                        languageSupportMap |= 0x7;
+                        languageSupportMap |= 1 << 0x7;
                         break;
                     case "RUS":
                         enableRussian = "yes";
-                        languageSupportMap |= 0x9;
+                        languageSupportMap |= 1 << 0x9;
                         break;
                     case "POR":
                         enablePortuguese = "yes";
-                        languageSupportMap |= 0xA;
+                        languageSupportMap |= 1 << 0xA;
                         break;
                     case "TUR":
                         enableTurkish = "yes";
-                        languageSupportMap |= 0xB;
+                        languageSupportMap |= 1 << 0xB;
                         break;
                     default:
                         throw new Exception("Unrecognized language: " + language.id);
                 }
             }
 
-            languageSupportMap &= 0xF;
+            languageSupportMap &= 0xFFF;
 
             string evalTime = oem.License[0].DefaultEvalTime[0].days;
 
