@@ -387,9 +387,9 @@ namespace ServiceController
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("ChangeServiceConfig failed with error " + error.ToString() + " : " + errorString);
 				}
-				if (startupType == WindowsServiceStartupChangeTypes.AutomaticDelayedStart)
+				if (startupType == WindowsServiceStartupChangeTypes.Automatic || startupType == WindowsServiceStartupChangeTypes.AutomaticDelayedStart)
 				{
-					var info = new NativeMethods.SERVICE_DELAYED_AUTO_START_INFO { fDelayedAutostart = true };
+					var info = new NativeMethods.SERVICE_DELAYED_AUTO_START_INFO { fDelayedAutostart = startupType == WindowsServiceStartupChangeTypes.AutomaticDelayedStart };
 					// allocate unmanaged memory, put the struct into it, and get the pointer
 					IntPtr infoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.SERVICE_DELAYED_AUTO_START_INFO)));
 					Marshal.StructureToPtr(info, infoPtr, true);
