@@ -559,12 +559,12 @@ namespace MelroNor
                     // Online results arrive unordered, so page through them and filter
                     // to the requested window afterwards.
                     var onlineBbox = await GetExtentBbox(latLonOrder: true);
-                    collection = await FetchOnlineFeatures(baseUrl, apiToken, onlineBbox);
+                    collection = await FetchOnlineFeatures(baseUrl, apiToken, onlineBbox, silent);
                 }
                 else
                 {
                     var bbox = await GetExtentBbox();
-                    collection = await FetchFeatures(baseUrl, apiToken, bbox, hours);
+                    collection = await FetchFeatures(baseUrl, apiToken, bbox, hours, silent);
                 }
                 if (collection == null)
                 {
@@ -615,6 +615,8 @@ namespace MelroNor
                 }
 
                 await PopulateFootprintsFeatureClass(fcName, footprints, fieldMap, source);
+                // The selection changed while this load ran: its layer no longer belongs on the map.
+                if (!TryGetFootprintSelection(_selectedFootprint, out var selectedFcName, out _) || selectedFcName != fcName) return;
                 await AddFootprintsLayerToMap(fcName, GetFootprintsGroupName(source));
                 _currentFcName = fcName;
                 _appliedSensorKey = SensorKey();
@@ -694,7 +696,7 @@ namespace MelroNor
         private const double MaxFootprintExtentDegrees = 5; // polygon wider or taller than this -> rejected
         private const double MaxFootprintVertexStepDegrees = 5; // vertex jumping this far from both neighbours -> dropped
 
-        private static async Task<FeatureCollection> FetchFeatures(string baseUrl, string apiToken, string bbox, int hours)
+        private static async Task<FeatureCollection> FetchFeatures(string baseUrl, string apiToken, string bbox, int hours, bool silent)
         {
             FeatureCollection aggregate = null;
 
@@ -709,7 +711,7 @@ namespace MelroNor
                 for (var i = 0; i < batchCount; i++)
                 {
                     var apiCall = BuildDiscoveryUrl(baseUrl, apiToken, bbox, hours, firstPage + i);
-                    tasks[i] = FetchFeaturePage(apiCall, includeCollection: true);
+                    tasks[i] = FetchFeaturePage(apiCall, silent, includeCollection: true);
                 }
 
                 var batchResults = await Task.WhenAll(tasks);
@@ -739,7 +741,7 @@ namespace MelroNor
         }
 
         // Requests a single page of features. Shared by the archive and Online fetches.
-        private static async Task<FeatureCollection> FetchFeaturePage(string apiCall, bool includeCollection = false)
+        private static async Task<FeatureCollection> FetchFeaturePage(string apiCall, bool silent, bool includeCollection = false)
         {
             var requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
             var features = await FootprintsHttpClient.SendAsync(requestFeatures);
@@ -747,7 +749,7 @@ namespace MelroNor
             catch (Exception exc)
             {
                 var errMsg = "Unable to get footprints in extent. Error: \n" + exc.Message;
-                ShowError(errMsg, "Footprints");
+                if (!silent) ShowError(errMsg, "Footprints");
                 return null;
             }
 
@@ -783,7 +785,7 @@ namespace MelroNor
         // Online footprints come from the streaming/v1 WFS endpoint. Results are NOT
         // sorted by date, so we page with startIndex and let the caller filter to the
         // requested window/sensor.
-        private static async Task<FeatureCollection> FetchOnlineFeatures(string baseUrl, string apiToken, string bbox)
+        private static async Task<FeatureCollection> FetchOnlineFeatures(string baseUrl, string apiToken, string bbox, bool silent)
         {
             FeatureCollection aggregate = null;
             const int maxFeatures = 10000;
@@ -798,7 +800,7 @@ namespace MelroNor
                 for (var i = 0; i < batchCount; i++)
                 {
                     var apiCall = BuildOnlineUrl(baseUrl, apiToken, bbox, (firstPage + i) * OnlinePageSize);
-                    tasks[i] = FetchFeaturePage(apiCall, includeCollection: false);
+                    tasks[i] = FetchFeaturePage(apiCall, silent, includeCollection: false);
                 }
 
                 var batchResults = await Task.WhenAll(tasks);

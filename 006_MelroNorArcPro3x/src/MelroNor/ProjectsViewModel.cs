@@ -89,16 +89,18 @@ namespace MelroNor
             var request = new HttpRequestMessage(HttpMethod.Get, apiCallUrl);
 
             var collection = new List<KeyValuePair<string, string>>();
-            var response = await client.SendAsync(request);
+            HttpResponseMessage response = null;
 
             try
             {
+                response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
-                Console.WriteLine(response.StatusCode);
-                MessageBox.Show($"Received {response.StatusCode} response from API.");
+                Console.WriteLine(response?.StatusCode);
+                MessageBox.Show(response == null ? ex.Message : $"Received {response.StatusCode} response from API.");
+                return null;
             }
 
             string projectResponse = await response.Content.ReadAsStringAsync();
@@ -111,6 +113,11 @@ namespace MelroNor
             string apiCallUrl = $"{LogInWindowViewModel.BaseURL}/streaming/v1/projects?dorlavan_api_key={token}";
             Console.WriteLine($"{LogInWindowViewModel.BaseURL}/streaming/v1/projects");
             var projectResponse = await CallProjectsAPI(apiCallUrl);
+            if (projectResponse == null)
+            {
+                System.Windows.Input.Mouse.OverrideCursor = null;
+                return;
+            }
             // Deserialize the JSON data
             dynamic resultsProjects = JsonConvert.DeserializeObject(projectResponse);
             var projectCount = (string)resultsProjects["total_count"].ToString();
@@ -127,6 +134,11 @@ namespace MelroNor
 
                 string allProjectsUrl = $"{apiCallUrl}&page_size={projectNumber}";
                 var allProjectsResponse = await CallProjectsAPI(allProjectsUrl);
+                if (allProjectsResponse == null)
+                {
+                    System.Windows.Input.Mouse.OverrideCursor = null;
+                    return;
+                }
 
                 JObject parsedJson = JObject.Parse(allProjectsResponse);
                 JArray projects = (JArray)parsedJson["projects"];
@@ -165,6 +177,8 @@ namespace MelroNor
             // Call the API and store the response in a string
             string projectUrl = $"{LogInWindowViewModel.BaseURL}/streaming/v1/projects/{projectId}?dorlavan_api_key={token}";
             string projectResponse = await CallProjectsAPI(projectUrl);
+            if (projectResponse == null)
+                return;
             // Deserialize the JSON data
             dynamic resultsProjects = JsonConvert.DeserializeObject(projectResponse);
             List<List<string>> featureIdStackingIndexList = await CheckProjectForFeatures(projectResponse);
@@ -190,7 +204,7 @@ namespace MelroNor
                     projectNameFix = projectNameFix.Replace(" ", "_");
                 }
 
-                if(featureIdStackingIndexList.Count > 200)
+                if(featureIdStackingIndexList.Select(f => f[0]).Distinct().Count() > 200)
                 {
                     MessageBox.Show($"{projectNameFix} project has over 200 unique images please limit project size to 200 or less.");
                     return;
@@ -216,7 +230,7 @@ namespace MelroNor
                 var aoiGeoJson = (string)resultsProjects["geometry"].ToString();
 
                 JObject jsonResultsAoi = JObject.Parse(aoiGeoJson);
-                JArray aoiCoordinates = (JArray)jsonResultsAoi["geometries"][0]["coordinates"][0];
+                JArray aoiCoordinates = jsonResultsAoi["geometries"][0]["coordinates"][0] as JArray;
                 Debug.WriteLine(projectName);
                 var geomType = (string)jsonResultsAoi["geometries"][0]["type"];
                 //create project AOI FeatureClass

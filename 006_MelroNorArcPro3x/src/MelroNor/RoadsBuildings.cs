@@ -81,7 +81,7 @@ namespace MelroNor
         /// <param name="fcName"></param>
         public static async Task ApplySymbology(string fcName)
         {
-            await QueuedTask.Run(() =>
+            await QueuedTask.Run(async () =>
             {
                 string dbPath = Project.Current.DefaultGeodatabasePath;
                 using (var geodatabase = new ArcGIS.Core.Data.Geodatabase(new FileGeodatabaseConnectionPath(new Uri(dbPath))))
@@ -97,7 +97,7 @@ namespace MelroNor
 
                         if (!fieldExists)
                         {
-                            AddFieldToFeatureLayer(featureLayer, FieldChangeCategory, "TEXT", 50);
+                            await AddFieldToFeatureLayer(featureLayer, FieldChangeCategory, "TEXT", 50);
                         }
 
                         bool change = true;
@@ -106,7 +106,7 @@ namespace MelroNor
                             change = false;
                         }
 
-                        UpdateChangeCategoryProgrammatically(featureLayer, change);
+                        await UpdateChangeCategoryProgrammatically(featureLayer, change);
                         CIMRenderer renderer = UniqueValueRenderer();
                         ((ArcGIS.Desktop.Mapping.FeatureLayer)featureLayer).SetRenderer(renderer);
                     }
@@ -351,9 +351,10 @@ namespace MelroNor
             var client = new HttpClient();
             string apiCall = $"https://api.maxar.com/insights/v1/geoserver/Maxar/wfs?version=1.0.0&request=GetFeature&typename=Maxar:brc_standard&outputFormat=application/json&bbox={bbox}&maxar_api_key={apitoken}";
             var requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
-            HttpResponseMessage features = await client.SendAsync(requestFeatures);
+            HttpResponseMessage features;
             try
             {
+                features = await client.SendAsync(requestFeatures);
                 features.EnsureSuccessStatusCode();
             }
             catch (Exception ex)

@@ -77,7 +77,7 @@ namespace MelroNor
                 }
                 
 
-                vehicleName = _imageName.Split('-')[0];
+                vehicleName = _imageName.Split('-', '/')[0];
                 if(vehicleName == "LG06")
                 {
                     HDEnabled = false;
@@ -457,15 +457,17 @@ namespace MelroNor
             FormUrlEncodedContent content = new FormUrlEncodedContent(requestData);
             request.Content = content;
             
-            HttpResponseMessage response = await client.SendAsync(request);
+            HttpResponseMessage response;
 
            try
            {
+                response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
            }
            catch (Exception)
            {
                 MessageBox.Show("GetFeature request failed! featureId: " + imageId);
+                return null;
            }
             
             var featureCollectionResp = await response.Content.ReadAsStringAsync();

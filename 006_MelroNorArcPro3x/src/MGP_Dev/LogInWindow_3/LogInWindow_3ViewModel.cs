@@ -615,7 +615,7 @@ namespace MelroNor
                 ArcGIS.Desktop.Mapping.MapView.Active.Map.RemoveLayer(item);
             }
 
-            var exMGPchips = ArcGIS.Desktop.Mapping.MapView.Active.Map.GetLayersAsFlattenedList().Where(l => l.Name.ToUpper().Contains("CM"));
+            var exMGPchips = ArcGIS.Desktop.Mapping.MapView.Active.Map.GetLayersAsFlattenedList().Where(l => l.Name.StartsWith("CM "));
             foreach (var item in exMGPchips)
             {
                 ArcGIS.Desktop.Mapping.MapView.Active.Map.RemoveLayer(item);
@@ -708,7 +708,16 @@ namespace MelroNor
             }
 
             ApiStreamToken = null;
-            await GetApiStreamToken();
+            try
+            {
+                await GetApiStreamToken();
+            }
+            catch (Exception ex)
+            {
+                Mouse.OverrideCursor = null;
+                string errMsg = "API Login Failed. Error: \n" + ex.Message;
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(errMsg, "Login Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             Mouse.OverrideCursor = null;
             
 

@@ -399,9 +399,10 @@ namespace MelroNor
             // get features inside camera extent < 50000
             var client = new HttpClient();
             var requestFeatures = new HttpRequestMessage(HttpMethod.Post, apiCall);
-            HttpResponseMessage features = await client.SendAsync(requestFeatures);
+            HttpResponseMessage features;
             try
             {
+                features = await client.SendAsync(requestFeatures);
                 features.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
@@ -593,17 +594,19 @@ namespace MelroNor
                 apiCall = String.Format("{0}/discovery/v1/search?&collections=imagery&limit=1000&dorlavan_api_key={1}&{2}", BaseUrl, apiToken, bbox);
             }
             var requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
-            HttpResponseMessage features = await client.SendAsync(requestFeatures);
+            HttpResponseMessage features;
 
 
             try
             {
+                features = await client.SendAsync(requestFeatures);
                 features.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
                 string errMsg = "Unable to get archive images in extent. Error: \n" + ex.Message;
                 MessageBox.Show(errMsg, "Image extent error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             try
             {
@@ -815,7 +818,9 @@ namespace MelroNor
                             return;
                         }
                         archivePngDir = projectHomeDir + @"\Archive_PNG_DIR";
-                        await DeleteAndRecreateDirectory(archivePngDir);
+                        // clear the old downloads only when no layer is kept: kept layers draw from their files here
+                        if (layersToRemove.Count == layersInGroup.Count)
+                            await DeleteAndRecreateDirectory(archivePngDir);
 
                         await DownloadTiffsFromService(browseServiceUrl, catidsToAdd, archivePngDir);
                     }

@@ -326,6 +326,7 @@ namespace MelroNor
             if (feat == null)
             {
                 MessageBox.Show("GetFeature request failed! CatId: " + catId, "GetFeature Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             
             // Remove bands, eo:bands, instruments, associations, stereo_pair_identifiers before catching properties into a dict
