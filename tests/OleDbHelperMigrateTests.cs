@@ -136,6 +136,25 @@ namespace Tests
         }
 
         [Fact]
+        public void MigratesInChunksByADateKey()
+        {
+            // SQLite with a key named with a space, MariaDB: rows read one at a time, each next read after the last key read
+            void Migrate(Db source, Db destination, string key)
+            {
+                source.CreateDatabase();
+                source.ExecuteSql($"CREATE TABLE log ({key} datetime PRIMARY KEY, msg varchar(10)); " +
+                    "INSERT INTO log VALUES ('2020-01-02 03:04:05', 'a'), ('2020-01-10 00:00:00', 'b'), ('2020-02-01 00:00:00', 'c')");
+                MigrateOptions options = Options(source, destination);
+                options.MaxRowsPerRead = 1;
+                Assert.Equal(0, Migrator().Migrate(options));
+                Assert.Equal(new object[] { "a", "b", "c" }, OleDbHelperTests.Column(destination.GetDataSet().Tables["log"], "msg"));
+            }
+
+            Migrate(_databases.Sqlite(), _databases.Sqlite("migrated"), "[logged at]");
+            Migrate(_databases.MariaDb(), _databases.MariaDb(), "logged");
+        }
+
+        [Fact]
         public void MigrateNeedsTheUpdaterAssemblyAndClass()
         {
             Db source = _databases.SqliteShop();

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using OleDbHelper;
 using Xunit;
 using Db = OleDbHelper.OleDbHelper;
@@ -83,6 +84,7 @@ namespace Tests
             name.MaxLength = 20;
             name.AllowDBNull = false;
             item.Columns.Add("note", typeof(string));
+            item.Columns.Add("price", typeof(decimal));
             var ds = new DataSet();
             ds.Tables.Add(item);
             return ds;
@@ -126,6 +128,10 @@ namespace Tests
             Assert.Equal("data source=srv;initial catalog=shop;user id=u;",
                 Db.BuildProviderLessConnectionString("mysqlprov", "srv", "shop", "true", "u", null, false, true));
             Assert.Throws<OleDbHelperException>(() => new Db("data source=srv;database=shop"));
+
+            // a value keeps its own '=' signs; a SQLite database may be named before its data source
+            Assert.Equal("a=b", new Db("provider=mysqlprov;server=srv;database=shop;uid=u;pwd=a=b").Password);
+            Assert.Equal("/d/shop.sqlite", new Db("provider=sqlite;database=shop;data source=/d/shop.sqlite").ServerAddress);
         }
 
         [Fact]
@@ -262,6 +268,11 @@ namespace Tests
             Assert.Equal(new[] { "item", "tag" }, Names(ds));
             Assert.Equal(new object[] { "pen", "ink" }, Column(ds.Tables["item"], "name"));
             Assert.Equal(new object[] { "blue" }, Column(ds.Tables["tag"], "label"));
+
+            Db signed = Sqlite("signed");
+            signed.CreateDatabase();
+            signed.ExecuteSql("CREATE TABLE change (id integer PRIMARY KEY, delta smallint); INSERT INTO change VALUES (1, -5)");
+            Assert.Equal(new object[] { (short)-5 }, Column(signed.GetDataSet().Tables["change"], "delta"));
         }
 
         [Fact]
@@ -292,7 +303,7 @@ namespace Tests
             db.CreateDatabase();
             Assert.True(db.DatabaseExists());
             Assert.False(db.TableExists("item"));
-            Assert.Equal("CREATE TABLE item (id int PRIMARY KEY, name nvarchar(20) NOT NULL, note TEXT);" + Environment.NewLine,
+            Assert.Equal("CREATE TABLE item (id int PRIMARY KEY, name nvarchar(20) NOT NULL, note TEXT, price decimal(28, 10));" + Environment.NewLine,
                 db.GenerateCreateTablesScript(ItemSchema()));
             db.CreateTables(ItemSchema());
             Assert.True(db.TableExists("item"));
@@ -312,7 +323,8 @@ namespace Tests
             Assert.True(db.DatabaseExists());
             db.CreateTables(ItemSchema());
             Assert.True(db.TableExists("ITEM"));
-            db.ExecuteSql("INSERT INTO item (id, name) VALUES (1, 'pen')");
+            db.ExecuteSql("INSERT INTO item (id, name, price) VALUES (1, 'pen', 1.25)");
+            Assert.Equal(1.25m, db.ExecuteSqlScalar("SELECT price FROM item"));
             db.RemoveData();
             Assert.Equal(0L, db.ExecuteSqlScalar("SELECT COUNT(*) FROM item"));
             db.ExecuteSql("CREATE PROCEDURE old_proc() SELECT 1");
@@ -320,6 +332,33 @@ namespace Tests
             Assert.Equal(new[] { "count_items" }, db.GetDatabaseProcedures());
             db.DeleteDatabase();
             Assert.False(db.DatabaseExists());
+        }
+
+        [Fact]
+        public void DropsAnyNamedProcedureAndStopsAtOneItMayNotDrop()
+        {
+            Db db = MariaDb();
+            db.CreateDatabase();
+            db.ExecuteSql("CREATE PROCEDURE `old proc`() SELECT 1");
+            db.AddStoredProcedures(new List<string>());
+            Assert.Empty(db.GetDatabaseProcedures());
+
+            // a user who may run the database's procedures (and open the server's mysql database) but not drop them
+            db.ExecuteSql("CREATE PROCEDURE kept() SELECT 1");
+            string name = "ro_" + db.DatabaseName.Substring(12, 8);
+            string user = $"'{name}'@'{db.ExecuteSqlScalar("SELECT SUBSTRING_INDEX(CURRENT_USER(), '@', -1)")}'";
+            db.ExecuteSql($"CREATE USER {user} IDENTIFIED BY 'ro'; GRANT EXECUTE ON `{db.DatabaseName}`.* TO {user}; GRANT SELECT ON mysql.help_topic TO {user}");
+            try
+            {
+                var limited = new Db($"provider=mysqlprov;server={MariaDbServer};database={db.DatabaseName};uid={name};pwd=ro")
+                    { DisplayRetryDialogs = false, NumberOfRetries = 1, WaitRetriesInSeconds = 0 };
+                Exception e = Assert.Throws<AggregateException>(() => Task.Run(() => limited.AddStoredProcedures(new List<string>())).Wait(60000));
+                Assert.IsType<OleDbHelperException>(e.InnerException);
+            }
+            finally
+            {
+                db.ExecuteSql("DROP USER " + user);
+            }
         }
 
         [Fact]
@@ -353,13 +392,21 @@ namespace Tests
         [InlineData("{0:fs}", 1572864L, "1.50MB")]
         [InlineData("{0:fs0}", 3221225472L, "3GB")]
         [InlineData("{0:fs0}", 2199023255552L, "2TB")]
-        [InlineData("{0:fs}", 1000L, "1.00MB")]
+        [InlineData("{0:fs}", 1000L, "0.98KB")]
+        [InlineData("{0:fs0}", 0L, "0KB")]
         [InlineData("{0:x}", 255L, "ff")]
         [InlineData("{0:fs}", "big", "big")]
         public void FormatsFileSizes(string format, object value, string expected)
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal(expected, string.Format(new FileSizeFormatProvider(), format, value));
+        }
+
+        [Fact]
+        public void WritesDatabaseFileSizesGivenIn8KbPages()
+        {
+            var file = new DatabaseFile { Type = "D", Name = "shop", PathFileName = "shop.mdf", MaxSizeIn8KbPages = 256, Growth = 8192 };
+            Assert.Equal("(NAME = N'shop', FILENAME = N'shop.mdf', MAXSIZE=2MB, FILEGROWTH=64MB)", file.GetSqlCreate());
         }
     }
 }

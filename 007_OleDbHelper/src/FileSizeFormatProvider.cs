@@ -60,8 +60,8 @@ namespace OleDbHelper
             }
             else
             {
-                size = 1;
-                suffix = "MB";
+                size /= OneKiloByte;
+                suffix = "KB";
             }
             var precision = format.Substring(2);
             if (String.IsNullOrEmpty(precision))

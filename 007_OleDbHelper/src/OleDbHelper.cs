@@ -733,7 +733,7 @@ namespace OleDbHelper
                 {
                     case "2":
                     case "smallint":
-                        type = typeof(UInt16);
+                        type = typeof(Int16);
                         break;
                     case "17":
                     case "tinyint":

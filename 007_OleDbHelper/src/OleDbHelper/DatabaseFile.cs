@@ -26,7 +26,7 @@ namespace OleDbHelper
         {
             get
             {
-                return this.IsPercentGrowth ? $"{this.Growth}%" : string.Format(new FileSizeFormatProvider(), "{0:fs0}", this.Growth);
+                return this.IsPercentGrowth ? $"{this.Growth}%" : string.Format(new FileSizeFormatProvider(), "{0:fs0}", this.Growth * 8.0 * 1024); // page=8Kb -> bytes
             }
         }
 

@@ -309,7 +309,8 @@ namespace OleDbHelper
 
         bool IsDatabaseInSingleUserMode()
         {
-            if (Provider.ToLower() != "mssql" && Provider.ToLower() != "microsoft.data.sqlclient")
+            if (Provider.ToLower() != "mssql" && Provider.ToLower() != "microsoft.data.sqlclient"
+                && Provider.ToLower() != "sqloledb" && Provider.ToLower() != "sybase.aseoledbprovider")
             {
                 return false;
             }
@@ -825,13 +826,14 @@ namespace OleDbHelper
             }
 
             List<string> procedures = GetDatabaseProcedures();
+            int failedInARow = 0;
 
             while(procedures.Count > 0)
             {
                 string procedure = procedures[0];
                 bool dropped = false;
 
-                string sql = "DROP PROCEDURE " + procedure;
+                string sql = "DROP PROCEDURE " + GetEscapedTableName(procedure);
 
                 try
                 {
@@ -849,6 +851,16 @@ namespace OleDbHelper
                 if(!dropped)
                 {
                     procedures.Add(procedure);
+
+                    // every procedure left failed since the last one dropped
+                    if(++failedInARow >= procedures.Count)
+                    {
+                        throw new OleDbHelperException("Could not drop stored procedures: " + string.Join(", ", procedures));
+                    }
+                }
+                else
+                {
+                    failedInARow = 0;
                 }
             }
         }

@@ -67,7 +67,7 @@ namespace OleDbHelper
 
 			foreach (string setting in settings)
 			{
-				string[] pair = setting.Split('=');
+				string[] pair = setting.Split(new[] { '=' }, 2);
 				string key = pair[0];
 
 				if (!string.IsNullOrEmpty(key))
@@ -264,7 +264,7 @@ namespace OleDbHelper
 			set
 			{
 				this.databaseName = value;
-				if (this.Provider != null && this.Provider.ToLower() == "sqlite".ToLower())
+				if (this.Provider != null && this.Provider.ToLower() == "sqlite".ToLower() && this.serverAddress != null)
 				{
 					string directoryName = Path.GetDirectoryName(this.serverAddress);
 					if (directoryName == null)
@@ -769,6 +769,7 @@ namespace OleDbHelper
 						int nRowsAdded = options.MaxRowsPerRead;
 						DataColumn primaryKeyColumn = null;
 						string lastPrimaryKeyValueInDataTable = null;
+						object lastPrimaryKeyValue = null;
 
 						// make sure the table has a primary key
 						if (sourceDataSet.Tables[strTableName].PrimaryKey.Length > 0)
@@ -781,6 +782,7 @@ namespace OleDbHelper
 						while (nRowsAdded == options.MaxRowsPerRead || outOfMemoryExceptionThrown)
 						{
 							string sql;
+							object lastPrimaryKeyParameter = null;
 							outOfMemoryExceptionThrown = false;
 
 							if (primaryKeyColumn == null)
@@ -790,6 +792,8 @@ namespace OleDbHelper
 							}
 							else
 							{
+								string escapedPrimaryKeyColumnName = source.GetEscapedTableName(primaryKeyColumn.ColumnName);
+
 								switch (source.Provider.ToLower())
 								{
 									case "mssql":
@@ -805,7 +809,7 @@ namespace OleDbHelper
 												lastPrimaryKeyValueInDataTable = Guid.Empty.ToString();
 											}
 
-											sql = "SELECT TOP " + options.MaxRowsPerRead + " * FROM " + escapedTableName + " ORDER BY " + primaryKeyColumn.ColumnName;
+											sql = "SELECT TOP " + options.MaxRowsPerRead + " * FROM " + escapedTableName + " ORDER BY " + escapedPrimaryKeyColumnName;
 										}
 										else
 										{
@@ -813,18 +817,18 @@ namespace OleDbHelper
 
 											if (primaryKeyDataType == typeof(string).FullName || primaryKeyDataType == typeof(DateTime).FullName || primaryKeyDataType == typeof(Guid).FullName)
 											{
-												sql = "SELECT TOP " + options.MaxRowsPerRead + " * FROM " + escapedTableName + " WHERE " + primaryKeyColumn.ColumnName + " > '" + lastPrimaryKeyValueInDataTable.Replace("'", "''") + "' ORDER BY " + primaryKeyColumn.ColumnName;
+												sql = "SELECT TOP " + options.MaxRowsPerRead + " * FROM " + escapedTableName + " WHERE " + escapedPrimaryKeyColumnName + " > '" + lastPrimaryKeyValueInDataTable.Replace("'", "''") + "' ORDER BY " + escapedPrimaryKeyColumnName;
 											}
 											else
 											{
-												sql = "SELECT TOP " + options.MaxRowsPerRead + " * FROM " + escapedTableName + " WHERE " + primaryKeyColumn.ColumnName + " > " + lastPrimaryKeyValueInDataTable + " ORDER BY " + primaryKeyColumn.ColumnName;
+												sql = "SELECT TOP " + options.MaxRowsPerRead + " * FROM " + escapedTableName + " WHERE " + escapedPrimaryKeyColumnName + " > " + lastPrimaryKeyValueInDataTable + " ORDER BY " + escapedPrimaryKeyColumnName;
 											}
 										}
 										break;
 									case "mysqlprov":
 										if (string.IsNullOrEmpty(lastPrimaryKeyValueInDataTable))
 										{
-											sql = "SELECT * FROM " + escapedTableName + " ORDER BY " + primaryKeyColumn.ColumnName + " LIMIT " + options.MaxRowsPerRead;
+											sql = "SELECT * FROM " + escapedTableName + " ORDER BY " + escapedPrimaryKeyColumnName + " LIMIT " + options.MaxRowsPerRead;
 										}
 										else
 										{
@@ -832,18 +836,19 @@ namespace OleDbHelper
 
 											if (primaryKeyDataType == typeof(string).FullName)
 											{
-												sql = "SELECT * FROM " + escapedTableName + " WHERE " + primaryKeyColumn.ColumnName + " > '" + lastPrimaryKeyValueInDataTable.Replace("\\", "\\\\").Replace("'", "''") + "' ORDER BY " + primaryKeyColumn.ColumnName + " LIMIT " + options.MaxRowsPerRead;
+												sql = "SELECT * FROM " + escapedTableName + " WHERE " + escapedPrimaryKeyColumnName + " > '" + lastPrimaryKeyValueInDataTable.Replace("\\", "\\\\").Replace("'", "''") + "' ORDER BY " + escapedPrimaryKeyColumnName + " LIMIT " + options.MaxRowsPerRead;
 											}
 											else
 											{
-												sql = "SELECT * FROM " + escapedTableName + " WHERE " + primaryKeyColumn.ColumnName + " > " + lastPrimaryKeyValueInDataTable + " ORDER BY " + primaryKeyColumn.ColumnName + " LIMIT " + options.MaxRowsPerRead;
+												sql = "SELECT * FROM " + escapedTableName + " WHERE " + escapedPrimaryKeyColumnName + " > @LastPrimaryKeyValue ORDER BY " + escapedPrimaryKeyColumnName + " LIMIT " + options.MaxRowsPerRead;
+												lastPrimaryKeyParameter = lastPrimaryKeyValue;
 											}
 										}
 										break;
 									case "sqlite":
 										if (string.IsNullOrEmpty(lastPrimaryKeyValueInDataTable))
 										{
-											sql = "SELECT * FROM " + escapedTableName + " ORDER BY " + primaryKeyColumn.ColumnName + " LIMIT " + options.MaxRowsPerRead;
+											sql = "SELECT * FROM " + escapedTableName + " ORDER BY " + escapedPrimaryKeyColumnName + " LIMIT " + options.MaxRowsPerRead;
 										}
 										else
 										{
@@ -851,11 +856,12 @@ namespace OleDbHelper
 
 											if (primaryKeyDataType == typeof(string).FullName)
 											{
-												sql = "SELECT * FROM " + escapedTableName + " WHERE " + primaryKeyColumn.ColumnName + " > '" + lastPrimaryKeyValueInDataTable.Replace("'", "''") + "' ORDER BY " + primaryKeyColumn.ColumnName + " LIMIT " + options.MaxRowsPerRead;
+												sql = "SELECT * FROM " + escapedTableName + " WHERE " + escapedPrimaryKeyColumnName + " > '" + lastPrimaryKeyValueInDataTable.Replace("'", "''") + "' ORDER BY " + escapedPrimaryKeyColumnName + " LIMIT " + options.MaxRowsPerRead;
 											}
 											else
 											{
-												sql = "SELECT * FROM " + escapedTableName + " WHERE " + primaryKeyColumn.ColumnName + " > " + lastPrimaryKeyValueInDataTable + " ORDER BY " + primaryKeyColumn.ColumnName + " LIMIT " + options.MaxRowsPerRead;
+												sql = "SELECT * FROM " + escapedTableName + " WHERE " + escapedPrimaryKeyColumnName + " > @LastPrimaryKeyValue ORDER BY " + escapedPrimaryKeyColumnName + " LIMIT " + options.MaxRowsPerRead;
+												lastPrimaryKeyParameter = lastPrimaryKeyValue;
 											}
 										}
 										break;
@@ -876,6 +882,14 @@ namespace OleDbHelper
 										using (DbDataAdapter dataAdapter = source.CreateDataAdapter(sql))
 										{
 											dataAdapter.SelectCommand.CommandTimeout = 0;
+
+											if (lastPrimaryKeyParameter != null)
+											{
+												IDbDataParameter parameter = dataAdapter.SelectCommand.CreateParameter();
+												parameter.ParameterName = "@LastPrimaryKeyValue";
+												parameter.Value = lastPrimaryKeyParameter;
+												dataAdapter.SelectCommand.Parameters.Add(parameter);
+											}
 
 											try
 											{
@@ -944,7 +958,8 @@ namespace OleDbHelper
 									// Save the primary key value of the last row, so when retrieving
 									// additional rows from database, it can skip rows that have
 									// already been retrieved.
-									lastPrimaryKeyValueInDataTable = sourceDataSet.Tables[strTableName].Rows[nRowsAdded - 1][primaryKeyColumn].ToString();
+									lastPrimaryKeyValue = sourceDataSet.Tables[strTableName].Rows[nRowsAdded - 1][primaryKeyColumn];
+									lastPrimaryKeyValueInDataTable = lastPrimaryKeyValue.ToString();
 								}
 							}
 

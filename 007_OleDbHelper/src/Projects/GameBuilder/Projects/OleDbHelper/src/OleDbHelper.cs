@@ -174,7 +174,7 @@ namespace OleDbHelper
 						sql = "SELECT name FROM sys.databases WHERE name = N'" + EscapeSqlString(databaseName) + "'";
 						break;
 					case "sybase.aseoledbprovider":
-						sql = "select id from sysobjects where type = 'U' and name = '" + EscapeSqlString(databaseName) + "'";
+						sql = "select dbid from master..sysdatabases where name = '" + EscapeSqlString(databaseName) + "'";
 						break;
 					case "mysqlprov":
 						sql = "SELECT SCHEMA_NAME FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = '" + EscapeSqlString(databaseName) + "'";
@@ -523,10 +523,12 @@ namespace OleDbHelper
 					break;
 				case "System.Boolean":
 				case "System.Byte":
-				case "System.Decimal":
 				case "System.Int16":
 				case "System.Int32":
 					sqlDataType = "int";
+					break;
+				case "System.Decimal":
+					sqlDataType = "decimal(28, 10)";
 					break;
 				case "System.Int64":
 					sqlDataType = "bigint";
@@ -842,12 +844,15 @@ namespace OleDbHelper
 							connectionString += "OLE DB Services=-4;";
 							break;
 						case "mysqlprov":
+						case "mysql.data.mysqlclient":
 							// Disable connection pooling for MySQL
 							connectionString += "Pooling=False;allow user variables = true;use procedure bodies=false;CharSet=utf8;";
 							break;
 						case "mssql":
 						case "microsoft.data.sqlclient":
 						case "sqlite":
+						case "system.data.sqlclient":
+						case "system.data.sqlite.ef6":
 							// Disable connection pooling for SQL Server .NET Data Provider
 							connectionString += "Pooling=False;";
 							break;
@@ -984,10 +989,12 @@ namespace OleDbHelper
 							+ "OleDbError Source: " + error.Source + Environment.NewLine
 							+ "OleDbError SQLState: " + error.SQLState);
 					}
+					throw;
 				}
 				catch (Exception ex)
 				{
 					LogInfo(ex.ToString());
+					throw;
 				}
 				finally
 				{
