@@ -168,9 +168,8 @@ namespace CsvHelper
             {
                 for (var i = 0; i < columns.Count; i++)
                 {
-                    var kvp = columns[i];
-                    var ca = kvp.Value;
-                    output += "\"" + ca.Name + "\"";
+                    var ca = columns[i].Value;
+                    output += DefaultQuoteCharacter + ca.Name + DefaultQuoteCharacter;
                     if (i != columns.Count - 1)
                     {
                         output += delimiter;
@@ -209,16 +208,16 @@ namespace CsvHelper
 
             var props = typeof(T).GetProperties();
 
-            for (uint i = 0; i < props.Length; i++)
+            for (var i = 0; i < props.Length; i++)
             {
-                var prop = props[(int)i];
+                var prop = props[i];
                 var columnAttribute = prop.GetCustomAttribute<CsvColumnAttribute>(true);
 
                 if (columnAttribute != null || classAttribute != null)
                 {
                     if (columnAttribute == null)
                     {
-                        var nextIndex = (uint)(result.Any() ? result.Max(x => x.Value.Index) + 1 : 0);
+                        var nextIndex = result.Any() ? result.Max(x => x.Value.Index) + 1 : 0;
                         columnAttribute = new CsvColumnAttribute(nextIndex);
                     }
 
