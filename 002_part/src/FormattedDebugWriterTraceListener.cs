@@ -12,9 +12,9 @@ namespace EntLib5Logging
         public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id,
             object data)
         {
-            if (data is LogEntry && Formatter != null)
+            if (data is LogEntry logEntry && Formatter != null)
             {
-                WriteLine(Formatter.Format(data as LogEntry));
+                WriteLine(Formatter.Format(logEntry));
             }
             else
             {

@@ -56,8 +56,8 @@ namespace EntLib5Logging
             var errorSource = new LogSource("Error", new[] {eventLogListener}, System.Diagnostics.SourceLevels.All, autoFlush: true);
             var notProcessedSource = new LogSource("Empty");
             var traceSources = new Dictionary<string, LogSource> {{"Error", errorSource}};
-            var myCategory = new CategoryFilter("Only Errors", new List<string> {"Error"}, CategoryFilterMode.DenyAllExceptAllowed);
-            var filters = new List<ILogFilter> {myCategory};
+            var onlyErrorsFilter = new CategoryFilter("Only Errors", new List<string> {"Error"}, CategoryFilterMode.DenyAllExceptAllowed);
+            var filters = new List<ILogFilter> {onlyErrorsFilter};
             LogWriter = new LogWriter(filters, traceSources, errorSource, notProcessedSource, notProcessedSource, "Information", false, false);
 
             if (!EventLog.SourceExists(eventSource) || !EventLog.Exists(eventLog))
