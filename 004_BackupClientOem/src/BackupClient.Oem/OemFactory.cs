@@ -53,10 +53,10 @@ namespace BackupClient.Oem
             string configFolder = Path.Combine(projectDirectory, "Config");
 
             string oemPropsFile = Path.Combine(configFolder, "OEM.props");
-            string roemresDir = Path.Combine(configFolder, "Res");
+            string resDir = Path.Combine(configFolder, "Res");
             string oemTargetFile = Path.Combine(configFolder, "OEM.target");
             string oemPropertiesFile = Path.Combine(configFolder, "OEM.properties");
-            string roemresFile = Path.Combine(roemresDir, "OEMVer.rc");
+            string oemVerRcFile = Path.Combine(resDir, "OEMVer.rc");
             string oemDataFile = Path.Combine(configFolder, "OEMData.c");
             string sbxIncFile = Path.Combine(configFolder, "sbxxcor.inc");
             string infFile = Path.Combine(configFolder, "setup.inf");
@@ -83,7 +83,7 @@ namespace BackupClient.Oem
                 FileSystemHelper.FileSystemHelper.RemoveReadOnlyAttribute(file);
                 File.Delete(file);
             }
-            Directory.CreateDirectory(roemresDir);
+            Directory.CreateDirectory(resDir);
             Directory.CreateDirectory(projectOemGuidDir);
             Directory.CreateDirectory(projectOemProfilesDir);
             Directory.CreateDirectory(projectOemResDir);
@@ -148,7 +148,7 @@ namespace BackupClient.Oem
                             OEM_VirtualDiskMountServiceName         = oem.Plugins[0].virtualDiskMountServiceName,
                             MfcFlatVersionNumber                    = MfcFlatVersionNumber,
                             XtremeToolkitProVersionNumber           = XtremeToolkitProVersionNumber,
-                            XtremeToolkitProDir                     = @"$(SolutionDir)..\Third Party\Xtreme ToolkitPro\18.6.0",
+                            XtremeToolkitProDir                     = @"$(SolutionDir)..\Third Party\Xtreme ToolkitPro\" + XtremeToolkitProVersionNumber,
                             XtremeToolkitProIncludeDir              = @"$(XtremeToolkitProDir)\Source",
                             XtremeToolkitProLibDir                  = @"$(XtremeToolkitProDir)\Lib",
                             XtremeToolkitProMfcFlatVersionNumber    = XtremeToolkitProMfcFlatVersionNumber,
@@ -239,12 +239,12 @@ namespace BackupClient.Oem
                     },
                 };
 
-                XmlSerializerNamespaces ns1 = new XmlSerializerNamespaces();
-                ns1.Add(string.Empty, "http://schemas.microsoft.com/developer/msbuild/2003");
-                XmlSerializer serializer1 = new XmlSerializer(typeof(Props.Project));
+                XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
+                namespaces.Add(string.Empty, "http://schemas.microsoft.com/developer/msbuild/2003");
+                XmlSerializer serializer = new XmlSerializer(typeof(Props.Project));
                 using (TextWriter textWriter = new StreamWriter(oemPropsFile, false, Encoding.UTF8))
                 {
-                    serializer1.Serialize(textWriter, project, ns1);
+                    serializer.Serialize(textWriter, project, namespaces);
                     textWriter.Close();
                 }
             
@@ -265,10 +265,10 @@ namespace BackupClient.Oem
                 OEM_BuildNumber     = oem.Configuration[0].BuildId[0].value,
                 OEM_RevisionNumber  = oem.Configuration[0].VersionRevision[0].value
             };
-            serializer1 = new XmlSerializer(typeof(target.Project));
+            serializer = new XmlSerializer(typeof(target.Project));
             using (TextWriter textWriter = new StreamWriter(oemPropertiesFile))
             {
-                serializer1.Serialize(textWriter, projectProps);
+                serializer.Serialize(textWriter, projectProps);
                 textWriter.Close();
             }
             propertyGroups[1] = new target.ProjectPropertyGroup
@@ -289,13 +289,13 @@ namespace BackupClient.Oem
             };
             using (TextWriter textWriter = new StreamWriter(oemTargetFile))
             {
-                serializer1.Serialize(textWriter, projectProps);
+                serializer.Serialize(textWriter, projectProps);
                 textWriter.Close();
             }
             #endregion 
 
             #region generate version information (rc file)
-            using (StreamWriter file = File.CreateText(roemresFile))
+            using (StreamWriter file = File.CreateText(oemVerRcFile))
             {
                 file.WriteLine(@"VS_VERSION_INFO VERSIONINFO");
                 file.WriteLine(@" FILEVERSION    {0},{1},{2}", oem.Configuration[0].VersionMajor[0].value, oem.Configuration[0].VersionMinor[0].value, oem.Configuration[0].BuildId[0].value);
@@ -612,9 +612,9 @@ namespace BackupClient.Oem
                 var sectionGroups = iniGroup.GroupBy(x => x.section);
                 foreach (var sectionGroup in sectionGroups)
                 {
-                    foreach (Xml.OEMIniFilesAddKey kvpGroup in sectionGroup)
+                    foreach (Xml.OEMIniFilesAddKey iniKey in sectionGroup)
                     {
-                        reader.Write(kvpGroup.section, kvpGroup.key, kvpGroup.value);
+                        reader.Write(iniKey.section, iniKey.key, iniKey.value);
                     }
                 }
             }
@@ -723,9 +723,9 @@ namespace BackupClient.Oem
                 sb.AppendLine(@"     <?define oem_use_previous_registration_optin =""" + oem.License[0].UsePreviousRegistrationOptin[0].value + @""" ?>");
                 sb.AppendLine(@"     <?define oem_suppress_online_activation =""" + oem.License[0].SuppressOnlineActivation[0].value + @""" ?>");
                 sb.AppendLine(@"     <?define oem_suppress_registration_dialog =""" + oem.License[0].SuppressRegistrationDialog[0].value + @""" ?>");
-                sb.AppendLine(@"     <?define mfc_version = """ + @"140" + @""" ?>");
+                sb.AppendLine(@"     <?define mfc_version = """ + MfcFlatVersionNumber + @""" ?>");
                 sb.AppendLine(@"     <?define xtreme_toolkit_version = """ + XtremeToolkitProVersionNumber + @""" ?>");
-                sb.AppendLine(@"     <?define xtreme_toolkit_flat_version = """ + XtremeToolkitProVersionNumber.Replace(@".", string.Empty) + @"vc150" + @""" ?>");
+                sb.AppendLine(@"     <?define xtreme_toolkit_flat_version = """ + XtremeToolkitProVersionNumber.Replace(@".", string.Empty) + @"vc" + XtremeToolkitProMfcFlatVersionNumber + @""" ?>");
 
                 // cloud storage
                 string includeStdWebStorage = @"no";
@@ -774,13 +774,13 @@ namespace BackupClient.Oem
                 string includeNNW = "no";
                 string nnwStorageName = string.Empty;
                 string nnwStorageConfig = string.Empty;
-                string nnnStorageServer = string.Empty;
+                string nnwStorageServer = string.Empty;
                 if (oem.Drivers[0].NNWStorage != null)
                 {
                     includeNNW = oem.Drivers[0].NNWStorage[0].enabled;
                     nnwStorageName = oem.Drivers[0].NNWStorage[0].name;
                     nnwStorageConfig = oem.Drivers[0].NNWStorage[0].provisioning;
-                    nnnStorageServer = oem.Drivers[0].NNWStorage[0].server;
+                    nnwStorageServer = oem.Drivers[0].NNWStorage[0].server;
                 }
                 // local storage
                 string includeLocal = "no";
@@ -804,7 +804,7 @@ namespace BackupClient.Oem
                 sb.AppendLine(@"     <?define drv_includeNovaNetWeb = """ + includeNNW + @""" ?>");
                 sb.AppendLine(@"     <?define drv_NNWStorageName = """ + nnwStorageName + @""" ?>");
                 sb.AppendLine(@"     <?define drv_NNWStorageConfig = """ + nnwStorageConfig + @""" ?>");
-                sb.AppendLine(@"     <?define drv_NNWStorageServer = """ + nnnStorageServer + @""" ?>");
+                sb.AppendLine(@"     <?define drv_NNWStorageServer = """ + nnwStorageServer + @""" ?>");
                 sb.AppendLine(@"     <?define drv_includeLocal = """ + includeLocal + @""" ?>");
                 sb.AppendLine(@"     <?define drv_includeSQL = """ + oem.Plugins[0].SQL[0].enabled + @""" ?>");
                 sb.AppendLine(@"     <?define drv_includeEXC = """ + oem.Plugins[0].Exchange[0].enabled + @""" ?>");
