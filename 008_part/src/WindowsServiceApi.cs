@@ -30,9 +30,9 @@ namespace ServiceController
 		/// <summary>Get binary path name with backslash character escaped.</summary>
 		internal string GetBinaryPathName()
 		{
-			IntPtr config = new IntPtr(0);
-			IntPtr manager = new IntPtr(0);
-			IntPtr servLocal = new IntPtr(0);
+			IntPtr config = IntPtr.Zero;
+			IntPtr manager = IntPtr.Zero;
+			IntPtr service = IntPtr.Zero;
 			try
 			{
 				manager = NativeMethods.OpenSCManager(machineName, null, SC_MANAGER_CONNECT);
@@ -43,15 +43,15 @@ namespace ServiceController
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("OpenSCManager failed with error " + error.ToString() + " : " + errorString);
 				}
-				servLocal = NativeMethods.OpenService(manager, serviceName, NativeMethods.SERVICE_QUERY_CONFIG);
-				if (servLocal == IntPtr.Zero)
+				service = NativeMethods.OpenService(manager, serviceName, NativeMethods.SERVICE_QUERY_CONFIG);
+				if (service == IntPtr.Zero)
 				{
 					int error = Marshal.GetLastWin32Error();
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("OpenService failed with error " + error.ToString() + " : " + errorString);
 				}
 				UInt32 bytesNeeded;
-				ok = NativeMethods.QueryServiceConfig(servLocal, IntPtr.Zero, 0, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, IntPtr.Zero, 0, out bytesNeeded);
 				if (!ok && Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -59,7 +59,7 @@ namespace ServiceController
 					throw new Exception("QueryServiceConfig failed with error: " + error.ToString() + " : " + errorString);
 				}
 				config = Marshal.AllocHGlobal(Convert.ToInt32(bytesNeeded));
-				ok = NativeMethods.QueryServiceConfig(servLocal, config, bytesNeeded, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, config, bytesNeeded, out bytesNeeded);
 				if (!ok)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -74,7 +74,7 @@ namespace ServiceController
 			finally
 			{
 				NativeMethods.CloseServiceHandle(manager);
-				NativeMethods.CloseServiceHandle(servLocal);
+				NativeMethods.CloseServiceHandle(service);
 				if (config != IntPtr.Zero)
 					Marshal.FreeHGlobal(config);
 			}
@@ -83,9 +83,9 @@ namespace ServiceController
 		/// <summary>Returns the service LogOn username</summary>
 		internal string GetLogOnUserName()
 		{
-			IntPtr config = new IntPtr(0);
-			IntPtr manager = new IntPtr(0);
-			IntPtr servLocal = new IntPtr(0);
+			IntPtr config = IntPtr.Zero;
+			IntPtr manager = IntPtr.Zero;
+			IntPtr service = IntPtr.Zero;
 			ImpersonateUser impersonated = null;
 			if (username != null)
 			{
@@ -102,15 +102,15 @@ namespace ServiceController
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("OpenSCManager failed: " + error.ToString() + " : " + errorString);
 				}
-				servLocal = NativeMethods.OpenService(manager, serviceName, NativeMethods.SERVICE_QUERY_CONFIG);
-				if (servLocal == IntPtr.Zero)
+				service = NativeMethods.OpenService(manager, serviceName, NativeMethods.SERVICE_QUERY_CONFIG);
+				if (service == IntPtr.Zero)
 				{
 					int error = Marshal.GetLastWin32Error();
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("OpenService failed: " + error.ToString() + " : " + errorString);
 				}
 				UInt32 bytesNeeded;
-				ok = NativeMethods.QueryServiceConfig(servLocal, IntPtr.Zero, 0, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, IntPtr.Zero, 0, out bytesNeeded);
 				if (!ok && Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -118,7 +118,7 @@ namespace ServiceController
 					throw new Exception("QueryServiceConfig failed: " + error.ToString() + " : " + errorString);
 				}
 				config = Marshal.AllocHGlobal(Convert.ToInt32(bytesNeeded));
-				ok = NativeMethods.QueryServiceConfig(servLocal, config, bytesNeeded, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, config, bytesNeeded, out bytesNeeded);
 				if (!ok)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -133,7 +133,7 @@ namespace ServiceController
 			finally
 			{
 				NativeMethods.CloseServiceHandle(manager);
-				NativeMethods.CloseServiceHandle(servLocal);
+				NativeMethods.CloseServiceHandle(service);
 				if (config != IntPtr.Zero)
 					Marshal.FreeHGlobal(config);
 				if (impersonated != null)
@@ -147,7 +147,7 @@ namespace ServiceController
 		{
 			IntPtr config = IntPtr.Zero;
 			IntPtr manager = IntPtr.Zero;
-			IntPtr servLocal = IntPtr.Zero;
+			IntPtr service = IntPtr.Zero;
 			try
 			{
 				manager = NativeMethods.OpenSCManager(machineName, null, SC_MANAGER_CONNECT);
@@ -158,9 +158,9 @@ namespace ServiceController
 					throw new Exception("OpenSCManager failed with error " + error.ToString() + " : " + errorString);
 				}
 
-				servLocal = NativeMethods.OpenService(manager, serviceName, NativeMethods.SERVICE_QUERY_CONFIG |
+				service = NativeMethods.OpenService(manager, serviceName, NativeMethods.SERVICE_QUERY_CONFIG |
 					NativeMethods.SERVICE_CHANGE_CONFIG);
-				if (servLocal == IntPtr.Zero)
+				if (service == IntPtr.Zero)
 				{
 					int error = Marshal.GetLastWin32Error();
 					string errorString = new Win32Exception(error).Message;
@@ -168,7 +168,7 @@ namespace ServiceController
 				}
 
 				UInt32 bytesNeeded;
-				var ok = NativeMethods.QueryServiceConfig(servLocal, IntPtr.Zero, 0, out bytesNeeded);
+				var ok = NativeMethods.QueryServiceConfig(service, IntPtr.Zero, 0, out bytesNeeded);
 				if (ok == false)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -179,16 +179,16 @@ namespace ServiceController
 					}
 				}
 				config = Marshal.AllocHGlobal(Convert.ToInt32(bytesNeeded));
-				ok = NativeMethods.QueryServiceConfig(servLocal, config, bytesNeeded, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, config, bytesNeeded, out bytesNeeded);
 				if (ok == false)
 				{
 					int error = Marshal.GetLastWin32Error();
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("QueryServiceConfig failed with error: " + error.ToString() + " : " + errorString);
 				}
-				int existingIndex = userName.IndexOf('\\');
+				int backslashIndex = userName.IndexOf('\\');
 				string loginAccountName;
-				if (existingIndex < 0)
+				if (backslashIndex < 0)
 				{
 					loginAccountName = ".\\" + userName;
 				}
@@ -207,13 +207,13 @@ namespace ServiceController
 					serviceType = NativeMethods.SERVICE_WIN32_OWN_PROCESS;
 				}
 				ok = NativeMethods.ChangeServiceConfig(
-					servLocal,
+					service,
 					serviceType,
 					NativeMethods.SERVICE_NO_CHANGE,
 					NativeMethods.SERVICE_NO_CHANGE,
 					null,
 					null,
-					new IntPtr(0),
+					IntPtr.Zero,
 					null,
 					loginAccountName,
 					userPassword,
@@ -228,7 +228,7 @@ namespace ServiceController
 			finally
 			{
 				NativeMethods.CloseServiceHandle(manager);
-				NativeMethods.CloseServiceHandle(servLocal);
+				NativeMethods.CloseServiceHandle(service);
 				if (config != IntPtr.Zero)
 					Marshal.FreeHGlobal(config);
 			}
@@ -241,7 +241,7 @@ namespace ServiceController
 		{
 			IntPtr config = IntPtr.Zero;
 			IntPtr mgr = IntPtr.Zero;
-			IntPtr servLocal = IntPtr.Zero;
+			IntPtr service = IntPtr.Zero;
 			try
 			{
 				mgr = NativeMethods.OpenSCManager(machineName, null, SC_MANAGER_CONNECT);
@@ -254,14 +254,14 @@ namespace ServiceController
 					throw new Exception("OpenSCManager failed with error " + error.ToString() + " : " + errorString);
 				}
 
-				servLocal = NativeMethods.OpenService(mgr, serviceName, NativeMethods.SERVICE_QUERY_CONFIG);
-				if (servLocal == IntPtr.Zero)
+				service = NativeMethods.OpenService(mgr, serviceName, NativeMethods.SERVICE_QUERY_CONFIG);
+				if (service == IntPtr.Zero)
 				{
 					int error = Marshal.GetLastWin32Error();
 					string errorString = new Win32Exception(error).Message;
 					throw new Exception("OpenService failed with error " + error.ToString() + " : " + errorString);
 				}
-				ok = NativeMethods.QueryServiceConfig(servLocal, IntPtr.Zero, 0, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, IntPtr.Zero, 0, out bytesNeeded);
 				if (ok == false && Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -270,7 +270,7 @@ namespace ServiceController
 				}
 
 				config = Marshal.AllocHGlobal(Convert.ToInt32(bytesNeeded));
-				ok = NativeMethods.QueryServiceConfig(servLocal, config, bytesNeeded, out bytesNeeded);
+				ok = NativeMethods.QueryServiceConfig(service, config, bytesNeeded, out bytesNeeded);
 				if (ok == false)
 				{
 					int error = Marshal.GetLastWin32Error();
@@ -285,7 +285,7 @@ namespace ServiceController
 							var os = Environment.OSVersion;
 							if (os.Platform != PlatformID.Win32NT || os.Version.Major < 6)
 								return WindowsServiceStartupTypes.Auto;
-							ok = NativeMethods.QueryServiceConfig2(servLocal, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, IntPtr.Zero, 0, out bytesNeeded);
+							ok = NativeMethods.QueryServiceConfig2(service, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, IntPtr.Zero, 0, out bytesNeeded);
 							if (ok == false && Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
 							{
 								int error = Marshal.GetLastWin32Error();
@@ -295,7 +295,7 @@ namespace ServiceController
 							Marshal.FreeHGlobal(config);
 							config = IntPtr.Zero;
 							config = Marshal.AllocHGlobal(Convert.ToInt32(bytesNeeded));
-							ok = NativeMethods.QueryServiceConfig2(servLocal, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, config, bytesNeeded, out bytesNeeded);
+							ok = NativeMethods.QueryServiceConfig2(service, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, config, bytesNeeded, out bytesNeeded);
 							if (!ok)
 							{
 								int error = Marshal.GetLastWin32Error();
@@ -321,7 +321,7 @@ namespace ServiceController
 			finally
 			{
 				NativeMethods.CloseServiceHandle(mgr);
-				NativeMethods.CloseServiceHandle(servLocal);
+				NativeMethods.CloseServiceHandle(service);
 				if (config != IntPtr.Zero)
 					Marshal.FreeHGlobal(config);
 			}
@@ -334,7 +334,7 @@ namespace ServiceController
 		{
 			IntPtr config = IntPtr.Zero;
 			IntPtr mgr = IntPtr.Zero;
-			IntPtr servLocal = IntPtr.Zero;
+			IntPtr service = IntPtr.Zero;
 			try
 			{
 				mgr = NativeMethods.OpenSCManager(machineName, null, SC_MANAGER_CONNECT);
@@ -345,8 +345,8 @@ namespace ServiceController
 					throw new Exception("OpenSCManager failed with error " + error.ToString() + " : " + errorString);
 				}
 
-				servLocal = NativeMethods.OpenService(mgr, serviceName, NativeMethods.SERVICE_CHANGE_CONFIG);
-				if (servLocal == IntPtr.Zero)
+				service = NativeMethods.OpenService(mgr, serviceName, NativeMethods.SERVICE_CHANGE_CONFIG);
+				if (service == IntPtr.Zero)
 				{
 					int error = Marshal.GetLastWin32Error();
 					string errorString = new Win32Exception(error).Message;
@@ -370,13 +370,13 @@ namespace ServiceController
 						throw new NotSupportedException(string.Format("Windows service startup change type: {0}", startupType));
 				}
 				var ok = NativeMethods.ChangeServiceConfig(
-					servLocal,
+					service,
 					NativeMethods.SERVICE_NO_CHANGE,
 					(UInt32)svcStartMode,
 					NativeMethods.SERVICE_NO_CHANGE,
 					null,
 					null,
-					new IntPtr(0),
+					IntPtr.Zero,
 					null,
 					null,
 					null,
@@ -393,7 +393,7 @@ namespace ServiceController
 					// allocate unmanaged memory, put the struct into it, and get the pointer
 					IntPtr infoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.SERVICE_DELAYED_AUTO_START_INFO)));
 					Marshal.StructureToPtr(info, infoPtr, true);
-					if (!NativeMethods.ChangeServiceConfig2(servLocal, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, infoPtr))
+					if (!NativeMethods.ChangeServiceConfig2(service, NativeMethods.SERVICE_CONFIG_DELAYED_AUTO_START_INFO, infoPtr))
 					{
 						int error = Marshal.GetLastWin32Error();
 						string errorString = new Win32Exception(error).Message;
@@ -405,7 +405,7 @@ namespace ServiceController
 			finally
 			{
 				NativeMethods.CloseServiceHandle(mgr);
-				NativeMethods.CloseServiceHandle(servLocal);
+				NativeMethods.CloseServiceHandle(service);
 				if (config != IntPtr.Zero)
 					Marshal.FreeHGlobal(config);
 			}
