@@ -896,14 +896,14 @@ namespace OleDbHelper
                         }
                     }
 
-                    DatabaseFile doatabaseFile = databaseFiles.FirstOrDefault(x => x.Type == "D");
-                    if (doatabaseFile == null)
+                    DatabaseFile dataFile = databaseFiles.FirstOrDefault(x => x.Type == "D");
+                    if (dataFile == null)
                     {
                         throw new Exception("The database must contain at least one data file.");
                     }
 
-                    DatabaseFile dog = databaseFiles.FirstOrDefault(x => x.Type == "L");
-                    if (dog == null)
+                    DatabaseFile logFile = databaseFiles.FirstOrDefault(x => x.Type == "L");
+                    if (logFile == null)
                     {
                         throw new Exception("The database must contain at least one log file.");
                     }
