@@ -217,18 +217,17 @@ namespace OleDbHelper
                     using (IDbCommand sqlCommand = CreateCommand(sql, conn))
                     {
                         this.LogInfo(sqlCommand.ToXml());
-                        bool isHardRetry = false;
+                        bool relockDatabase = false;
 
-                        bool createFileTextCatalog = sql.Contains("CREATE FULLTEXT INDEX");
-                        if (createFileTextCatalog)
+                        if (sql.Contains("CREATE FULLTEXT INDEX"))
                         {
-                            isHardRetry = UnlockDatabase();
+                            relockDatabase = UnlockDatabase();
                         }
 
                         openedConnection = OpenConnection(conn);
                         objReturn = sqlCommand.ExecuteScalar();
 
-                        if (isHardRetry)
+                        if (relockDatabase)
                         {
                             LockDatabase();
                         }
