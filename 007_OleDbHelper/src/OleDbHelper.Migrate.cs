@@ -748,7 +748,6 @@ namespace OleDbHelper
 						nCount = tableNames.Count;
 
 						string strTableName = tableNames[0];
-						string strTableNameToProcess = strTableName;
 
 						string escapedTableName = source.GetEscapedTableName(strTableName);
 
@@ -873,7 +872,7 @@ namespace OleDbHelper
 							LogInfo(sql);
 
 							bool outOfMemory = false;
-							string function =
+							string retryDialogMessage =
 									$"Failed to retrieve data from the database table: {source.DatabaseName}.{strTableName}.\r\nPlease close all external connections to the database and then try again.";
 
 							RetryAction(
@@ -931,7 +930,7 @@ namespace OleDbHelper
 									this.NumberOfRetries,
 									this.WaitRetriesInSeconds,
 									"Failed to retrieve data from the database",
-									function);
+									retryDialogMessage);
 
 							if (outOfMemory)
 							{
