@@ -1073,11 +1073,11 @@ namespace OleDbHelper
 			this.OnUpdated(options.DatabaseUpdateAssembly, options.DatabaseUpdateClassName, destination);
 		}
 
-		private void LogNumberOfOpenConnections(OleDbHelper databaseHelper, string uniqueIdentifier)
+		private void LogNumberOfOpenConnections(OleDbHelper databaseHelper, string moment)
 		{
 			if (databaseHelper.DetailedLogging)
 			{
-				LogConnection($"{MaskConnectionStringPassword(databaseHelper.ConnectionString)} {uniqueIdentifier} open connections: {databaseHelper.GetNumberOfOpenConnections()}");
+				LogConnection($"{MaskConnectionStringPassword(databaseHelper.ConnectionString)} {moment} open connections: {databaseHelper.GetNumberOfOpenConnections()}");
 			}
 		}
 
