@@ -1075,26 +1075,26 @@ namespace OleDbHelper
                 }
 
                 var ctorArgs = new object[] { this.DetailedLogging };
-                var type2 = updateAssembly.GetType(schemaUpdateClassName);
+                var updaterType = updateAssembly.GetType(schemaUpdateClassName);
 
-                if (type2 == null)
+                if (updaterType == null)
                 {
                     throw new OleDbHelperException("Could not get type: " + schemaUpdateClassName + " in assembly: " + assemblyFile);
                 }
 
-                var dbHelper = Activator.CreateInstance(type2, ctorArgs);
+                var updater = Activator.CreateInstance(updaterType, ctorArgs);
 
-                var method = type2.GetMethod(functionName);
+                var method = updaterType.GetMethod(functionName);
                 if (method == null)
                 {
                     throw new OleDbHelperException(string.Format("Could not find method: {0} in assembly: {1}", functionName, assemblyFile));
                 }
 
-                return type2.InvokeMember(
+                return updaterType.InvokeMember(
                     functionName,
                     BindingFlags.InvokeMethod,
                     null,
-                    dbHelper,
+                    updater,
                     arguments
                     );
             }
