@@ -294,13 +294,13 @@ namespace OleDbHelper
 			{
 				foreach (DataRow dr in tbl.Rows)
 				{
-					string allowDbNullColumnName = tbl.Columns[0].ColumnName;
+					string keyColumnName = tbl.Columns[0].ColumnName;
 
 					string delimiter = GetSqlDelimiter(tbl.Columns[0].DataType.FullName);
 
-					string pkValue = EscapeSqlString(dr[allowDbNullColumnName].ToString());
+					string pkValue = EscapeSqlString(dr[keyColumnName].ToString());
 
-					string sql = "DELETE FROM " + tbl.TableName + " WHERE " + GetEscapedTableName(allowDbNullColumnName) + " = " + delimiter + pkValue + delimiter;
+					string sql = "DELETE FROM " + tbl.TableName + " WHERE " + GetEscapedTableName(keyColumnName) + " = " + delimiter + pkValue + delimiter;
 
 					ExecuteSql(sql);
 				}
