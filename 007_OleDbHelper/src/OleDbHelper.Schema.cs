@@ -34,14 +34,14 @@ namespace OleDbHelper
 
                 if (IsSystemTable(tableName) == false)
                 {
-                    string tablename = this.GetEscapedTableName(tableName);
+                    string escapedTableName = this.GetEscapedTableName(tableName);
 
-                    this.LogSchema("SELECT * FROM " + tablename);
+                    this.LogSchema("SELECT * FROM " + escapedTableName);
 
                     Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
 
                     IDbDataAdapter adapter = this.CreateDataAdapter(
-                        "SELECT * FROM " + tablename,
+                        "SELECT * FROM " + escapedTableName,
                         this.OleDbConnectionString
                         );
 
