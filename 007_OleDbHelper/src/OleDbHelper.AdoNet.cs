@@ -26,21 +26,21 @@ namespace OleDbHelper
         /// <param name="providerName">Value such as "Microsoft.Data.SqlClient"</param>
         public string PrepareEntityFramework(string providerName, string connectionString, string entityFrameworkProviderConnectionString, string relativeModelPath, string entityConnectionStringSettingName, string dataModelFileName)
         {
-            Configuration configSub;
+            Configuration configuration;
 
             bool unitTesting;
             string assemblyLocation = GetAssemblyLocation(out unitTesting);
             try {
-                configSub = OpenConfiguration(assemblyLocation, unitTesting);
+                configuration = OpenConfiguration(assemblyLocation, unitTesting);
             } catch (ConfigurationErrorsException) {
-                configSub = OpenConfiguration(assemblyLocation, !unitTesting);
+                configuration = OpenConfiguration(assemblyLocation, !unitTesting);
             }
 
-            logger?.LogInformation(configSub.FilePath);
-            ConnectionStringsSection sec2Sub = configSub.ConnectionStrings;
-            sec2Sub.ConnectionStrings.Remove("Connection String");
-            sec2Sub.ConnectionStrings.Add(new ConnectionStringSettings("Connection String", connectionString, providerName));
-            sec2Sub.ConnectionStrings.Remove("Connection String");
+            logger?.LogInformation(configuration.FilePath);
+            ConnectionStringsSection connectionStringsSection = configuration.ConnectionStrings;
+            connectionStringsSection.ConnectionStrings.Remove("Connection String");
+            connectionStringsSection.ConnectionStrings.Add(new ConnectionStringSettings("Connection String", connectionString, providerName));
+            connectionStringsSection.ConnectionStrings.Remove("Connection String");
 
             string strEntityConnectionString = BuildEntityFrameworkConnectionString(
                 providerName,
@@ -50,16 +50,16 @@ namespace OleDbHelper
                 dataModelFileName);
             logger?.LogInformation(strEntityConnectionString);
 
-            ConnectionStringSettings ent_conn = new ConnectionStringSettings(
+            ConnectionStringSettings entityConnectionStringSettings = new ConnectionStringSettings(
                 entityConnectionStringSettingName,
                 strEntityConnectionString,
                 "System.Data.EntityClient");
-            sec2Sub.ConnectionStrings.Remove(entityConnectionStringSettingName);
-            sec2Sub.ConnectionStrings.Add(ent_conn);
-            logger?.LogInformation(ent_conn.ToString());
+            connectionStringsSection.ConnectionStrings.Remove(entityConnectionStringSettingName);
+            connectionStringsSection.ConnectionStrings.Add(entityConnectionStringSettings);
+            logger?.LogInformation(entityConnectionStringSettings.ToString());
 
-            configSub.Save();
-            ConfigurationManager.RefreshSection(sec2Sub.SectionInformation.Name);
+            configuration.Save();
+            ConfigurationManager.RefreshSection(connectionStringsSection.SectionInformation.Name);
             return strEntityConnectionString;
         }
         public string PrepareEntityFramework(string entityConnectionStringSettingName, string dataModelFileName)
@@ -78,16 +78,16 @@ namespace OleDbHelper
         {
             bool unitTesting;
             string assemblyLocation = GetAssemblyLocation(out unitTesting);
-            Configuration configSub;
+            Configuration configuration;
             try {
-                configSub = OpenConfiguration(assemblyLocation, unitTesting);
+                configuration = OpenConfiguration(assemblyLocation, unitTesting);
             } catch (ConfigurationErrorsException) {
-                configSub = OpenConfiguration(assemblyLocation, !unitTesting);
+                configuration = OpenConfiguration(assemblyLocation, !unitTesting);
             }
-            ConnectionStringsSection sec2Sub = configSub.ConnectionStrings;
-            sec2Sub.ConnectionStrings.Remove(connectionStringSettingName);
-            sec2Sub.ConnectionStrings.Add(new ConnectionStringSettings(connectionStringSettingName, ProviderLessConnectionString, ProviderName));
-            configSub.Save();
+            ConnectionStringsSection connectionStringsSection = configuration.ConnectionStrings;
+            connectionStringsSection.ConnectionStrings.Remove(connectionStringSettingName);
+            connectionStringsSection.ConnectionStrings.Add(new ConnectionStringSettings(connectionStringSettingName, ProviderLessConnectionString, ProviderName));
+            configuration.Save();
             ConfigurationManager.RefreshSection("connectionStrings");
         }
 
