@@ -433,7 +433,7 @@ namespace OleDbHelper
                     case "mssql":
                     case "microsoft.data.sqlclient":
 
-                        string[] dataTypes;
+                        string[] objectTypes;
 
                         switch (schemaType)
                         {
@@ -473,7 +473,7 @@ namespace OleDbHelper
                                 break;
 
                             case "functions":
-                                dataTypes = new[]
+                                objectTypes = new[]
                                 {
                                     "AGGREGATE_FUNCTION",
                                     "CLR_SCALAR_FUNCTION",
@@ -482,7 +482,7 @@ namespace OleDbHelper
                                     "SQL_SCALAR_FUNCTION",
                                     "SQL_TABLE_VALUED_FUNCTION"
                                 };
-                                schemaTable = GetRoutines(conn, dataTypes);
+                                schemaTable = GetRoutines(conn, objectTypes);
 
                                 break;
 
@@ -499,7 +499,7 @@ namespace OleDbHelper
                                 break;
 
                             case "constraints":
-                                dataTypes = new[]
+                                objectTypes = new[]
                                 {
                                     "DEFAULT_CONSTRAINT",
                                     "FOREIGN_KEY_CONSTRAINT",
@@ -507,7 +507,7 @@ namespace OleDbHelper
                                     "UNIQUE_CONSTRAINT",
                                     "CHECK_CONSTRAINT"
                                 };
-                                schemaTable = GetRoutines(conn, dataTypes, "ConstraintName");
+                                schemaTable = GetRoutines(conn, objectTypes, "ConstraintName");
 
                                 break;
 
