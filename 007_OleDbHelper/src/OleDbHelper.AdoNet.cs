@@ -390,7 +390,7 @@ namespace OleDbHelper
 
         public string GetTableSchemaName()
         {
-            string str;
+            string schemaName;
 
             switch (Provider.ToLower())
             {
@@ -399,20 +399,20 @@ namespace OleDbHelper
                 case "sqloledb":
                 case "microsoft.jet.oledb.4.0":
                 case "sybase.aseoledbprovider":
-                    str = "dbo";
+                    schemaName = "dbo";
                     break;
 
                 case "mysqlprov":
-                    str = "mysql";
+                    schemaName = "mysql";
                     break;
                 case "sqlite":
-                    str = "sqlite_master";
+                    schemaName = "sqlite_master";
                     break;
                 default:
                     throw new OleDbHelperException("Unknown provider: " + Provider);
             }
 
-            return str;
+            return schemaName;
         }
 
         public DataTable GetSchemaTable(IDbConnection conn, string databaseName,
