@@ -14,14 +14,14 @@ public class MySqlUtilities
 
     public MySqlUtilities(ILogger? logger = null)
     {
-        var fi = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        if (fi == null)
+        var directoryName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        if (directoryName == null)
         {
             throw new OleDbHelperException("Failed to get directory name");
         }
 
-        MySqlDumpExeFile = Path.Combine(fi, "mysqldump.exe");
-        MySqlExeFile = Path.Combine(fi, "mysql.exe");
+        MySqlDumpExeFile = Path.Combine(directoryName, "mysqldump.exe");
+        MySqlExeFile = Path.Combine(directoryName, "mysql.exe");
         this.logger = logger;
     }
 
