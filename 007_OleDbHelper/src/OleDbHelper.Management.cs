@@ -587,13 +587,12 @@ namespace OleDbHelper
             switch (this.Provider.ToLower())
             {
                 case "microsoft.jet.oledb.4.0":
-                    string fileName = this.ServerAddress;
                     if (databaseBackupFilePath == null)
                     {
                         databaseBackupFilePath = this.ServerAddress + fileNameDateTimeSuffix;
                     }
 
-                    File.Copy(fileName, databaseBackupFilePath);
+                    File.Copy(this.ServerAddress, databaseBackupFilePath);
                     break;
                 case "mssql":
                 case "microsoft.data.sqlclient":

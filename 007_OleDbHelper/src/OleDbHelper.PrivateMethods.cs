@@ -321,8 +321,7 @@ namespace OleDbHelper
             {
                 throw new Exception($"Failed to execute SQL: {sql}");
             }
-            bool isSingleUser = executeSqlReturnObject.ToString() == "SINGLE_USER";
-            return isSingleUser;
+            return executeSqlReturnObject.ToString() == "SINGLE_USER";
         }
 
         void InternalRunSqlFile(string sqlFileName, string outputFile, bool parseFile = true)
@@ -982,9 +981,7 @@ namespace OleDbHelper
 
             List<DatabaseFile> databaseFiles = new List<DatabaseFile>();
 
-            bool dbExists = DatabaseExists();
-
-            if (!dbExists)
+            if (!DatabaseExists())
             {
                 switch (Provider.ToLower())
                 {
