@@ -277,7 +277,7 @@ namespace OleDbHelper
 					MySqlCommitData(ds);
 					break;
 				case "sqlite":
-					SqLiteCommitData(ds);
+					SQLiteCommitData(ds);
 					break;
 				default:
 					throw new OleDbHelperException("Unknown provider: " + Provider);

@@ -712,7 +712,7 @@ namespace OleDbHelper
             return insertCmd;
         }
 
-        void SqLiteCommitData(DataSet ds)
+        void SQLiteCommitData(DataSet ds)
         {
             SQLiteConnection conn = (SQLiteConnection) CreateConnection(ProviderLessConnectionString);
             bool isOpen = false;
@@ -1029,13 +1029,13 @@ namespace OleDbHelper
 
                         break;
                     case "sqlite":
-                        DatabaseFile db3File = new DatabaseFile
+                        DatabaseFile sqliteFile = new DatabaseFile
                         {
                             Name = uniqueDatabaseName,
                             PathFileName = ServerAddress
                         };
 
-                        databaseFiles.Add(db3File);
+                        databaseFiles.Add(sqliteFile);
 
                         break;
                     default:
