@@ -477,7 +477,7 @@ namespace MelroNor
             try
             {
                 float ccDec = float.Parse(CurrentFeatureProps["eo:cloud_cover"], System.Globalization.CultureInfo.InvariantCulture);
-                float roundedCcValue = (float)Math.Round((double)ccDec, 1);
+                float roundedCcValue = (float)Math.Round(ccDec, 1);
                 CurrentFeatureProps.Add("cloudCover", roundedCcValue.ToString());
             }
             catch { return; }

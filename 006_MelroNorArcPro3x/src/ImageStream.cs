@@ -20,7 +20,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Map = ArcGIS.Desktop.Mapping.Map;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
-using CG = MelroNor;
 using ArcGIS.Desktop.Framework.Contracts;
 
 namespace MelroNor
@@ -280,9 +279,9 @@ namespace MelroNor
             try
             {
                 IsCameraChanged = true;
-                if (CG.ExploitImage.ImageIsExploited)
+                if (ExploitImage.ImageIsExploited)
                 {
-                    CG.ExploitImage.fetchAndRenderTiles();
+                    ExploitImage.fetchAndRenderTiles();
                 }
             }
             catch (Exception)
@@ -630,7 +629,7 @@ namespace MelroNor
                         string matchedSatelite = SensorValues.FirstOrDefault(keyword => titleArchive.Contains(keyword, StringComparison.OrdinalIgnoreCase));
                         if (matchedSatelite != null)
                         {
-                            sensorValue = matchedSatelite.ToString();
+                            sensorValue = matchedSatelite;
                         }
 
                         //set initial value to true
@@ -806,7 +805,7 @@ namespace MelroNor
                 //updated imagery list
                 if (catidsToAdd.Any())
                 {
-                    if ((groupLayer as ArcGIS.Desktop.Mapping.Layer).Name == "Archive Imagery")
+                    if (groupLayer.Name == "Archive Imagery")
                     {
                         // download the browse images into ${project_home_directory}/Archive_PNG_DIR
                         string projectHomeDir = Project.Current.HomeFolderPath;
@@ -824,11 +823,11 @@ namespace MelroNor
 
                         await DownloadTiffsFromService(browseServiceUrl, catidsToAdd, archivePngDir);
                     }
-                    else if ((groupLayer as ArcGIS.Desktop.Mapping.Layer).Name == "Online Imagery")
+                    else if (groupLayer.Name == "Online Imagery")
                     {
                         await QueuedTask.Run(() => AddImagesWMS(catidsToAdd));
                     }
-                    else if ((groupLayer as ArcGIS.Desktop.Mapping.Layer).Name == "Enhanced HD" || (groupLayer as ArcGIS.Desktop.Mapping.Layer).Name == "Enhanced Accuracy")
+                    else if (groupLayer.Name == "Enhanced HD" || groupLayer.Name == "Enhanced Accuracy")
                     {
                         await QueuedTask.Run(() => AddImagesWMS(catidsToAdd));
                     }
@@ -850,11 +849,11 @@ namespace MelroNor
             GroupLayer iGroup = GetImageryGroupLayer();
 
             string layerName = "";
-            if ((iGroup as ArcGIS.Desktop.Mapping.Layer).Name == "Enhanced HD")
+            if (iGroup.Name == "Enhanced HD")
             {
                 layerName = "Dorlavan:EnhancedImagery";
             }
-            if ((iGroup as ArcGIS.Desktop.Mapping.Layer).Name == "Enhanced Accuracy")
+            if (iGroup.Name == "Enhanced Accuracy")
             {
                 layerName = "Dorlavan:EnhancedAccuracy";
             }
@@ -917,15 +916,15 @@ namespace MelroNor
             GroupLayer iGroup = GetImageryGroupLayer();
 
             string layerName = "";
-            if ((iGroup as ArcGIS.Desktop.Mapping.Layer).Name == "Online Imagery")
+            if (iGroup.Name == "Online Imagery")
             {
                 layerName = "Dorlavan:Imagery";
             }
-            if ((iGroup as ArcGIS.Desktop.Mapping.Layer).Name == "Enhanced HD")
+            if (iGroup.Name == "Enhanced HD")
             {
                 layerName = "Dorlavan:EnhancedImagery";
             }
-            if ((iGroup as ArcGIS.Desktop.Mapping.Layer).Name == "Enhanced Accuracy")
+            if (iGroup.Name == "Enhanced Accuracy")
             {
                 layerName = "Dorlavan:EnhancedAccuracy";
             }

@@ -648,14 +648,14 @@ namespace MelroNor
         public static void DisableLoginButton(string stateName)
         {
             FrameworkApplication.State.Activate(stateName);
-            var plugin = FrameworkApplication.GetPlugInWrapper("MelroNor_LogInWindow", true) as ArcGIS.Desktop.Framework.IPlugInWrapper;
+            var plugin = FrameworkApplication.GetPlugInWrapper("MelroNor_LogInWindow", true);
             plugin.Caption = " ";
             return;
         }
 
         public static void ToggleLoginState(bool isLoggingIn)
         {
-            var plugin = FrameworkApplication.GetPlugInWrapper("MelroNor_LogInWindow", true) as ArcGIS.Desktop.Framework.IPlugInWrapper;
+            var plugin = FrameworkApplication.GetPlugInWrapper("MelroNor_LogInWindow", true);
             plugin.Caption = isLoggingIn ? "Logout" : "Login";
             Module1.LoggedIn = isLoggingIn;
         }

@@ -21,7 +21,6 @@ using System.Linq;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using Geodatabase = ArcGIS.Core.Data.Geodatabase;
-using Module1 = MelroNor.Module1;
 using Path = System.IO.Path;
 using Project = ArcGIS.Desktop.Core.Project;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
@@ -477,7 +476,7 @@ namespace MelroNor
                             //A row buffer to add the polygon geometry to a new feature
                             using (RowBuffer rowBuffer = enterpriseFeatureClass.CreateRowBuffer())
                             {
-                                rowBuffer["name"] = (string)projectName;
+                                rowBuffer["name"] = projectName;
                                 rowBuffer[facilitySiteDefinition.GetShapeField()] = polygon;
                                 enterpriseFeatureClass.CreateRow(rowBuffer).Dispose();
                             }
@@ -921,7 +920,7 @@ namespace MelroNor
                             //A row buffer to add the polygon geometry to a new feature
                             using (RowBuffer rowBuffer = enterpriseFeatureClass.CreateRowBuffer())
                                 {
-                                rowBuffer["Comment"] = (string)comment;
+                                rowBuffer["Comment"] = comment;
                                     rowBuffer[facilitySiteDefinition.GetShapeField()] = polygon;
                                     enterpriseFeatureClass.CreateRow(rowBuffer).Dispose();
                                 }
@@ -960,7 +959,7 @@ namespace MelroNor
                             //A row buffer to add the point geometry to a new feature
                             using (RowBuffer rowBuffer = enterpriseFeatureClass.CreateRowBuffer())
                                 {
-                                rowBuffer["Comment"] = (string)comment;
+                                rowBuffer["Comment"] = comment;
                                     rowBuffer[facilitySiteDefinition.GetShapeField()] = point;
                                     enterpriseFeatureClass.CreateRow(rowBuffer).Dispose();
                                 }

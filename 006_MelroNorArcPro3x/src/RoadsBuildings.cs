@@ -108,7 +108,7 @@ namespace MelroNor
 
                         await UpdateChangeCategoryProgrammatically(featureLayer, change);
                         CIMRenderer renderer = UniqueValueRenderer();
-                        ((ArcGIS.Desktop.Mapping.FeatureLayer)featureLayer).SetRenderer(renderer);
+                        featureLayer.SetRenderer(renderer);
                     }
                 }
             });
@@ -121,7 +121,7 @@ namespace MelroNor
                 .FirstOrDefault(gl => string.Equals(gl.Name, groupName, StringComparison.OrdinalIgnoreCase));
             if (group == null) return null;
 
-            return ((ArcGIS.Desktop.Mapping.CompositeLayer)group).Layers
+            return group.Layers
                 .OfType<FeatureLayer>()
                 .FirstOrDefault(l => string.Equals(l.Name, targetLayerName, StringComparison.OrdinalIgnoreCase));
         }
