@@ -57,10 +57,6 @@ public class ImageLoaderViewModel : PropertyChangedBase
 
 	private static string _sunElMin;
 
-	private static readonly string APItoken = string.Format("{0}", LogInWindowViewModel.ApiStreamToken);
-
-	private static readonly string BaseURL = string.Format("{0}", LogInWindowViewModel.BaseURL);
-
 	public int OffNdrSlider
 	{
 		get

@@ -29,7 +29,6 @@ namespace MelroNor
         private WFSGetFeature featureGetter = new WFSGetFeature();
 
         internal const string DockPaneID = "MelroNor_ImagePropertiesDockpane";
-        private MapView mapView; // save a pointer to the view for reference
 
         private SortedDictionary<string, string> _currentFeatureProps;
 
@@ -92,7 +91,7 @@ namespace MelroNor
                     if (currentLayers.Count == 1)
                     {
                         Layer selectedLayer = currentLayers.ElementAt(0);
-                        CheckLayerType(currentLayers.ElementAt(0));
+                        CheckLayerType(selectedLayer);
                         Boolean hasExtent= ImageStream.IsToolWmsLayer(selectedLayer) && ImageStream.GetStoredImageExtent(selectedLayer) != null;
                         ZoomToImage.ToggleZoomToImageBtnState(hasExtent);
                     }
@@ -265,7 +264,6 @@ namespace MelroNor
             mapper.Add("CE90 Accuracy", "ce90Accuracy");
 
             _featureProperties = new ObservableCollection<List<string>>();
-            _featureProperties.Clear();
 
             // Check whether Radiometrically Enhanced newer metadata fields are present
             // PRJ and Legacy fields not yet updated to new enhanced product names
@@ -398,7 +396,6 @@ namespace MelroNor
             mapper.Add("CE90 Accuracy", "ce90Accuracy");
 
             _featureProperties = new ObservableCollection<List<string>>();
-            _featureProperties.Clear();
             foreach (KeyValuePair<string, string> entry in mapper)
             {
                 var value = "";
@@ -540,7 +537,6 @@ namespace MelroNor
             mapper.Add("Archive Catalog ID", "featureId");
 
             _featureProperties = new ObservableCollection<List<string>>();
-            _featureProperties.Clear();
             foreach (KeyValuePair<string, string> entry in mapper)
             {
                 var value = "";
@@ -579,10 +575,6 @@ namespace MelroNor
         internal static void Show()
         {
             DockPane pane = FrameworkApplication.DockPaneManager.Find(DockPaneID);
-            if (pane == null)
-            {
-                pane = FrameworkApplication.DockPaneManager.Find(DockPaneID);
-            }
             if (pane == null)
                 return;
 

@@ -188,8 +188,7 @@ namespace MelroNor
             }
             else
             {
-                string api_jwt = "";
-                return api_jwt;
+                return "";
             }
         }
 
@@ -282,7 +281,6 @@ namespace MelroNor
                                 var requestDelToken = new HttpRequestMessage(HttpMethod.Delete, JWTAcctURL + "/api-key/api/v2/api-key");
                                 requestDelToken.Headers.Add("Authorization", jwt_access_token);
                                 string tokenIdJson = (string)item["id"];
-                                var content = new KeyValuePair<string, string>("ids" , tokenIdJson);
                                 requestDelToken.Content = new StringContent("{ \"ids\": [\"" + tokenIdJson + "\"] }", Encoding.UTF8, "application/json");
                                 var responseToken = await LogInWindowViewModel.client.SendAsync(requestDelToken);
 
@@ -481,11 +479,8 @@ namespace MelroNor
             }
             mgpGrpLryNames.AddRange(ProjectsViewModel.projectsGroupNamesAdded.Distinct());
 
-            var grpLyrsToRemove = new List<string>();
-
             var mapGrpLyrs = currentMap.Layers.OfType<GroupLayer>().ToList();
 
-            List<ArcGIS.Desktop.Mapping.GroupLayer> lysToRemove = new List<GroupLayer>();
             foreach (var grpLyr in mapGrpLyrs)
             {
                 if (mgpGrpLryNames.Contains(grpLyr.Name))
@@ -589,7 +584,7 @@ namespace MelroNor
                 };
 
                 MapView activeView = MapView.Active;
-                var newLayer = LayerFactory.Instance.CreateLayer<ArcGIS.Desktop.Mapping.TiledServiceLayer>(lyrParams, activeView.Map);
+                LayerFactory.Instance.CreateLayer<ArcGIS.Desktop.Mapping.TiledServiceLayer>(lyrParams, activeView.Map);
                 
             }
             catch (Exception ex)

@@ -108,7 +108,6 @@ internal partial class Module1 : Module
 
     public static GroupLayer CreateInnerGroupLayer(GroupLayer layer, string name)
     {
-        var mapView = MapView.Active;
         var grpLayer = LayerFactory.Instance.CreateGroupLayer(layer, 0, name);
 
         grpLayer.SetVisibility(true);

@@ -93,16 +93,14 @@ namespace MelroNor
         {
             await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() =>
             {
-                string agsURI = serviceURL;
-
                 GroupLayer group_layer = MapView.Active.Map.Layers.OfType<GroupLayer>().FirstOrDefault();
                 if (group_layer == null)
                 {
                     group_layer = LayerFactory.Instance.CreateGroupLayer(MapView.Active.Map, 0, "FirstLook");
                 }
 
-                Layer myFeatureService = LayerFactory.Instance.CreateLayer(
-                new System.Uri(agsURI), group_layer, 0, ""); // Layer Name
+                LayerFactory.Instance.CreateLayer(
+                new System.Uri(serviceURL), group_layer, 0, ""); // Layer Name
             }
            );
         }

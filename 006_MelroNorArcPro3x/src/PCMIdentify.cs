@@ -38,9 +38,6 @@ namespace MelroNor
 
         protected override async Task HandleMouseDownAsync(ArcGIS.Desktop.Mapping.MapViewMouseButtonEventArgs e)
         {
-            // Get the active map view.
-            var activeMapView = ArcGIS.Desktop.Mapping.MapView.Active;
-
             var geoEnv = await QueuedTask.Run( () =>
             {
                 //Project the mouse click point to Web Mercator
@@ -101,8 +98,6 @@ namespace MelroNor
         //This function calls the change monitoring service at the clicked point
         public async Task callpcmservice(Envelope geoEnv)
         {
-            var activeMapView = ArcGIS.Desktop.Mapping.MapView.Active;
-            var myMap = ArcGIS.Desktop.Mapping.MapView.Active;
             yPoint = geoEnv.YMin;
             xPoint = geoEnv.XMin;
             Module1.Callpcmapi(xPoint, yPoint, pcmLayerName);

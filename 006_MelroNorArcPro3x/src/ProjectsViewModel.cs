@@ -87,7 +87,6 @@ namespace MelroNor
             client.DefaultRequestHeaders.Authorization = null;
             var request = new HttpRequestMessage(HttpMethod.Get, apiCallUrl);
 
-            var collection = new List<KeyValuePair<string, string>>();
             HttpResponseMessage response = null;
 
             try
@@ -392,7 +391,6 @@ namespace MelroNor
                         bool success = schemaBuilder.Build();
                         if (!success)
                         {
-                            IReadOnlyList<string> errors = schemaBuilder.ErrorMessages;
                             System.Windows.MessageBox.Show("Unable to create Comment FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
                         }
                     }
@@ -414,7 +412,6 @@ namespace MelroNor
                         bool success = schemaBuilder.Build();
                         if (!success)
                         {
-                            IReadOnlyList<string> errors = schemaBuilder.ErrorMessages;
                             System.Windows.MessageBox.Show("Unable to create AOI FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
                         }
                     }
@@ -653,13 +650,12 @@ namespace MelroNor
 
         public static async Task<List<List<string>>> CheckProjectForFeatures(string projectResponse)
         {
-            string json = projectResponse;
             //create a dict or list current feature id to stacking index 
             List<List<string>> featureList = new List<List<string>>();
             try
             {
                 // Parse the JSON string to JObject
-                JObject jsonData = JObject.Parse(json);
+                JObject jsonData = JObject.Parse(projectResponse);
 
                 // Check if "cells" exists
                 var cells = jsonData["cells"] as JArray;
@@ -832,7 +828,6 @@ namespace MelroNor
                 bool success = schemaBuilder.Build();
                 if (!success)
                 {
-                    IReadOnlyList<string> errors = schemaBuilder.ErrorMessages;
                     System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
                 }
             }

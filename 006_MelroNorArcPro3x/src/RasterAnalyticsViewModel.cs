@@ -39,8 +39,6 @@ namespace MelroNor
             ImageName = null;
         }
 
-        private MapView mapView;
-        private object? requestResults;
         private dynamic jsonResults;
 
         private string vehicleName;
@@ -423,7 +421,6 @@ namespace MelroNor
             }
         }
 
-        private bool initComplete = false;
         private bool noImageFound = false;
         public async Task<object?> PopulateBands()
         {
@@ -493,7 +490,6 @@ namespace MelroNor
                 string bandName = (string)eoBand["name"];
                 bandsList.Add(bandName);
             }
-            initComplete = true;
             return jsonResults;
         }
 

@@ -48,7 +48,7 @@ namespace MelroNor
                 var ymin = projectedExtent.YMin;
                 var xmax = projectedExtent.XMax;
                 var ymax = projectedExtent.YMax;
-                return boundsAsString = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{xmin}, {ymin}, {xmax}, {ymax}");
+                return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{xmin}, {ymin}, {xmax}, {ymax}");
             });
         }
 

@@ -24,7 +24,6 @@ namespace MelroNor
 {
     class RoadsBuildings
     {
-        public static string bbox;
         // --- Misc --- //
         // Group Layer and Feature for Maxar Roads and Buildings
         private const string GroupLayerName = "Change Polygons";
@@ -419,7 +418,7 @@ namespace MelroNor
                 }
                 else
                 {
-                    FeatureLayer oFeatureLayer = LayerFactory.Instance.CreateLayer<FeatureLayer>(myFeatureLyrCrtnParams, groupLayer);
+                    LayerFactory.Instance.CreateLayer<FeatureLayer>(myFeatureLyrCrtnParams, groupLayer);
                 }
 
                 groupLayer.SetExpanded(true);

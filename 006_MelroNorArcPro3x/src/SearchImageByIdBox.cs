@@ -113,7 +113,7 @@ namespace MelroNor
                     streamingOrDiscovery = "streaming";
                     FeatureIDTrue = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     feat = null;
                     streamingOrDiscovery = null;
@@ -245,7 +245,7 @@ namespace MelroNor
                 }
                 return groupLayer;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
