@@ -145,7 +145,7 @@ namespace MelroNor
 
         public ObservableCollection<string> FootprintOptions { get; } = new ObservableCollection<string>
         {
-            "None",
+            NoneOption,
             Footprints24HourName,
             Footprints48HourName,
             Footprints72HourName,
@@ -170,7 +170,7 @@ namespace MelroNor
         }
         private string _currentFcName;
         private bool _suppressReload; // true while SelectedFootprint is reset programmatically
-        private string _selectedFootprint = "None";
+        private string _selectedFootprint = NoneOption;
         private bool _updatingSensors; // guards against recursion of the mutually exclusive ALL logic
 
         // Sensor key of the currently applied footprints.
@@ -788,10 +788,9 @@ namespace MelroNor
         private static async Task<FeatureCollection> FetchOnlineFeatures(string baseUrl, string apiToken, string bbox, bool silent)
         {
             FeatureCollection aggregate = null;
-            const int maxFeatures = 10000;
 
             // Request pages in concurrent batches (startIndex offsets) for speed.
-            var maxPages = maxFeatures / OnlinePageSize;
+            var maxPages = MaxFeatures / OnlinePageSize;
             var done = false;
             for (var firstPage = 0; firstPage < maxPages && !done; firstPage += PageBatchSize)
             {
@@ -1148,7 +1147,7 @@ namespace MelroNor
                         else if (field.FieldType == FieldType.Double)
                             fieldDescriptions.Add(new FieldDescription(field.FieldName, FieldType.Double));
                         else
-                            fieldDescriptions.Add(FieldDescription.CreateStringField(field.FieldName, 4000));
+                            fieldDescriptions.Add(FieldDescription.CreateStringField(field.FieldName, MaxFieldLength));
                     }
 
                     if (fcName != Footprints24HourFc)
@@ -1418,7 +1417,7 @@ namespace MelroNor
         private static double NormalizeLongitude(double lon)
         {
             lon %= 360;
-            if (lon > MaxFootprintLonSpanDegrees) lon -= 360;
+            if (lon > 180) lon -= 360;
             else if (lon < -180) lon += 360;
             return lon;
         }

@@ -13,7 +13,7 @@ namespace MelroNor
     {
         private bool _isInitialized;
         public static int? CurrentValue { get; private set; }
-        private readonly List<string> items = new List<string> { "None", "5", "10", "25", "50" };
+        private readonly List<string> items = new List<string> { noneValue, "5", "10", "25", "50" };
         private const string noneValue = "None";
 
         public ImageryCountComboBox()

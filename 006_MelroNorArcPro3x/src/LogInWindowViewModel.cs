@@ -448,7 +448,7 @@ namespace MelroNor
             //Raster Analytics
             await QueuedTask.Run(() =>
             {
-                var rasterAnalyticsLayer = currentMap.Layers.FirstOrDefault(layer => layer.Name.Equals("Raster Analytics")) as ArcGIS.Desktop.Mapping.GraphicsLayer;
+                var rasterAnalyticsLayer = currentMap.Layers.FirstOrDefault(layer => layer.Name.Equals(ExploitImage.RasterAnalyticsLayerName)) as ArcGIS.Desktop.Mapping.GraphicsLayer;
                 if (rasterAnalyticsLayer != null)
                 {
                     currentMap.RemoveLayer(rasterAnalyticsLayer);

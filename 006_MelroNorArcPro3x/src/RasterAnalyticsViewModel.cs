@@ -511,7 +511,7 @@ namespace MelroNor
                 MapView mapView = MapView.Active;
                 if (mapView != null)
                 {
-                    GraphicsLayer raLayer = mapView.Map.Layers.FirstOrDefault((layer) => layer.Name.Equals("Raster Analytics")) as GraphicsLayer;
+                    GraphicsLayer raLayer = mapView.Map.Layers.FirstOrDefault((layer) => layer.Name.Equals(ExploitImage.RasterAnalyticsLayerName)) as GraphicsLayer;
                     if (raLayer != null)
                     {
                         raLayer.SetVisibility(false);
