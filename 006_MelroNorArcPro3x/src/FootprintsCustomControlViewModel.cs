@@ -1528,7 +1528,7 @@ namespace MelroNor
                 var layerFilePath = Path.Combine(projectGDBPath, fcName);
                 Uri featureLayerUri = new Uri(layerFilePath);
 
-                var flyrCreationParam2 = new FeatureLayerCreationParams(featureLayerUri)
+                var layerParams = new FeatureLayerCreationParams(featureLayerUri)
                 {
                     Name = GetLayerDisplayName(fcName),
                     IsVisible = true
@@ -1542,7 +1542,7 @@ namespace MelroNor
 
                 footprintsGroup ??= LayerFactory.Instance.CreateGroupLayer(activeMap, 0, groupName);
 
-                var layer = LayerFactory.Instance.CreateLayer<FeatureLayer>(flyrCreationParam2, footprintsGroup);
+                var layer = LayerFactory.Instance.CreateLayer<FeatureLayer>(layerParams, footprintsGroup);
                 layer.SetRenderer(BuildFootprintsRenderer(fcName));
                 // Keep the group expanded in the Contents pane.
                 footprintsGroup.SetExpanded(true);

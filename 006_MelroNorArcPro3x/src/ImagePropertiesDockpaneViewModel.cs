@@ -126,7 +126,7 @@ namespace MelroNor
                     string connectionJson = dataConnection.ToJson();
                     JToken myObj = JObject.Parse(connectionJson);
                     string layerName = (string)myObj["layerName"];
-                    string workspaceType = (string)myObj["workspaceConnectionString"];
+                    string workspaceConnection = (string)myObj["workspaceConnectionString"];
 
                     if (layerName != null)
                     {
@@ -147,7 +147,7 @@ namespace MelroNor
                             GetEnhancedImageProperties(myObj, true);
                         }
                     }
-                    else if (workspaceType != null && (workspaceType.Contains("Archive_PNG_DIR") || workspaceType.Contains("Archive_Search_PNG_DIR")))
+                    else if (workspaceConnection != null && (workspaceConnection.Contains("Archive_PNG_DIR") || workspaceConnection.Contains("Archive_Search_PNG_DIR")))
                     {
                         RasterAnalyticsViewModel.ToggleExploitBtnState(true);
                         GetArchiveImageProperties(myObj);

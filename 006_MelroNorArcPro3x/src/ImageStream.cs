@@ -311,12 +311,12 @@ namespace MelroNor
         }
         public static async void InvokeUpdateLayers()
         {
-            ImageStream thisClass = new ImageStream();
-            thisClass.mapView = MapView.Active;
-            if (thisClass.AdditionalImageryScaleEnabled() == true && thisClass.mapView.Camera.Scale <= AdditionalImageryScaleThreshold)
+            ImageStream imageStream = new ImageStream();
+            imageStream.mapView = MapView.Active;
+            if (imageStream.AdditionalImageryScaleEnabled() == true && imageStream.mapView.Camera.Scale <= AdditionalImageryScaleThreshold)
             {
                 
-                await thisClass.UpdateLayers();
+                await imageStream.UpdateLayers();
             }
         }
         private async Task UpdateLayers()
@@ -398,11 +398,11 @@ namespace MelroNor
             // get features inside camera extent < 50000
             var client = new HttpClient();
             var requestFeatures = new HttpRequestMessage(HttpMethod.Post, apiCall);
-            HttpResponseMessage features;
+            HttpResponseMessage response;
             try
             {
-                features = await client.SendAsync(requestFeatures);
-                features.EnsureSuccessStatusCode();
+                response = await client.SendAsync(requestFeatures);
+                response.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
@@ -412,8 +412,8 @@ namespace MelroNor
             }
             try
             {
-                var features2 = await features.Content.ReadAsStringAsync();
-                FeatureCollection collection = JsonConvert.DeserializeObject<FeatureCollection>(features2);
+                var json = await response.Content.ReadAsStringAsync();
+                FeatureCollection collection = JsonConvert.DeserializeObject<FeatureCollection>(json);
 
                 List<List<string>> catids = new List<List<string>>();
                 foreach (var item in collection.Features)
@@ -529,14 +529,14 @@ namespace MelroNor
                                 //format date doesn't include time
                                 DateTime acqDateParsed = ParsePropertyDate(item.Properties["acquisitionDate"]);
                                 string acqDate = acqDateParsed.Date.ToShortDateString();
-                                string layerLable = String.Format("{0}-{1}-{2}", item.Properties["source"].ToString(), acqDate, item.Properties["legacyIdentifier"].ToString());
+                                string layerLabel = String.Format("{0}-{1}-{2}", item.Properties["source"].ToString(), acqDate, item.Properties["legacyIdentifier"].ToString());
 
                                 var newCatId = new List<string>
                             {
                                 item.Properties["legacyIdentifier"].ToString(),
                                 item.Properties["source"].ToString(),
                                 acqDate,
-                                layerLable
+                                layerLabel
                             };
                                 AppendFootprintExtent(newCatId, item.Geometry);
                                 catids.Add(newCatId);
@@ -593,13 +593,13 @@ namespace MelroNor
                 apiCall = String.Format("{0}/discovery/v1/search?&collections=imagery&limit=1000&dorlavan_api_key={1}&{2}", BaseUrl, apiToken, bbox);
             }
             var requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
-            HttpResponseMessage features;
+            HttpResponseMessage response;
 
 
             try
             {
-                features = await client.SendAsync(requestFeatures);
-                features.EnsureSuccessStatusCode();
+                response = await client.SendAsync(requestFeatures);
+                response.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
@@ -609,8 +609,8 @@ namespace MelroNor
             }
             try
             {
-                var features2 = await features.Content.ReadAsStringAsync();
-                FeatureCollection collection = JsonConvert.DeserializeObject<FeatureCollection>(features2);
+                var json = await response.Content.ReadAsStringAsync();
+                FeatureCollection collection = JsonConvert.DeserializeObject<FeatureCollection>(json);
                 List<List<string>> catidsArchive = new List<List<string>>();
                 foreach (var item in collection.Features)
                 {
@@ -729,8 +729,8 @@ namespace MelroNor
                         {
                             //format date doesn't include time
                             string acqDate = ParsePropertyDate(item.Properties["collect_time_start"]).Date.ToShortDateString();
-                            string layerLable = String.Format("{0}-{1}-{2}", sensorValue, acqDate, item.Id.ToString());
-                            catidsArchive.Add(new List<string> { item.Id.ToString(), sensorValue, acqDate, layerLable });
+                            string layerLabel = String.Format("{0}-{1}-{2}", sensorValue, acqDate, item.Id.ToString());
+                            catidsArchive.Add(new List<string> { item.Id.ToString(), sensorValue, acqDate, layerLabel });
                         }
 
                     }

@@ -617,12 +617,12 @@ namespace MelroNor
             }
         }
 
-        public void CheckForMapProjection()
+        public void SetMapProjection()
         {
             // 3395 WGS 84 / World Mercator 
-            var srWebMerc = ArcGIS.Core.Geometry.SpatialReferenceBuilder.CreateSpatialReference(3395);
+            var srWorldMercator = ArcGIS.Core.Geometry.SpatialReferenceBuilder.CreateSpatialReference(3395);
             
-            ArcGIS.Desktop.Mapping.MapView.Active.Map.SetSpatialReference(srWebMerc);
+            ArcGIS.Desktop.Mapping.MapView.Active.Map.SetSpatialReference(srWorldMercator);
 
           
 
@@ -741,7 +741,7 @@ namespace MelroNor
 
                 await QueuedTask.Run(() => CheckForOldLayers());
 
-                await QueuedTask.Run(() => CheckForMapProjection());
+                await QueuedTask.Run(() => SetMapProjection());
                 await QueuedTask.Run(() => ImageStream.InvokeUpdateLayers());
 
                 if (Module1.LoggedIn)

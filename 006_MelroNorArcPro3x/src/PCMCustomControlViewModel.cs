@@ -47,12 +47,12 @@ namespace MelroNor
             }
         }
 
-        public async void PCMBaseLayer(bool checkedYear, string layerName)
+        public async void PCMBaseLayer(bool isChecked, string layerName)
         {
             string groupLayerName = layerName.Trim();
             GroupLayer groupLayer = GetPCMGroupLayer(groupLayerName);
 
-            if (checkedYear)
+            if (isChecked)
             {
                 if (groupLayer == null)
                 {
@@ -70,15 +70,15 @@ namespace MelroNor
 
         public static GroupLayer GetPCMGroupLayer(string groupLayerName)
         {
-            GroupLayer GroupLayer = null;
+            GroupLayer found = null;
 
             foreach (GroupLayer groupLayer in MapView.Active.Map.GetLayersAsFlattenedList().OfType<GroupLayer>().ToList())
             {
                 if (groupLayer.Name == groupLayerName)
-                    GroupLayer = groupLayer;
+                    found = groupLayer;
             }
 
-            return GroupLayer;
+            return found;
         }
 
         public void Refresh()

@@ -43,15 +43,15 @@ namespace MelroNor
                 //Project the mouse click point to Web Mercator
                 var mapPoint = ArcGIS.Desktop.Mapping.MapView.Active.ClientToMap(e.ClientPoint);
                 SpatialReference sr = SpatialReferenceBuilder.CreateSpatialReference(3857);
-                Envelope project = (Envelope)GeometryEngine.Instance.Project(mapPoint.Extent, sr);
-                return project;
+                Envelope clickExtent = (Envelope)GeometryEngine.Instance.Project(mapPoint.Extent, sr);
+                return clickExtent;
             });
 
             try
             {
 
                 var map = ArcGIS.Desktop.Mapping.MapView.Active.Map;
-                bool checkScale = projectionMapScale();
+                bool checkScale = IsWithinIdentifyScale();
 
                 if (checkScale == true)
                 {
@@ -61,12 +61,12 @@ namespace MelroNor
                         {
 
                             //check if change layer is checked
-                            bool layerVisable = wmsLyr.Layers[0].IsVisible;
-                            if (layerVisable == true)
+                            bool changeLayerVisible = wmsLyr.Layers[0].IsVisible;
+                            if (changeLayerVisible == true)
                             {
 
-                                bool layerVisable3 = wmsLyr.IsVisible;
-                                if (layerVisable3 == true)
+                                bool wmsLayerVisible = wmsLyr.IsVisible;
+                                if (wmsLayerVisible == true)
                                 {
                                     pcmLayerName = wmsLyr.Layers[0].Name.ToString();
                                     if (pcmLayerName != "")
@@ -104,14 +104,14 @@ namespace MelroNor
 
         }
 
-        public bool projectionMapScale()
+        public bool IsWithinIdentifyScale()
         {
             //Get the scale of MapView
-            MapView map = ArcGIS.Desktop.Mapping.MapView.Active;
+            MapView mapView = ArcGIS.Desktop.Mapping.MapView.Active;
 
-            if (map.Camera != null)
+            if (mapView.Camera != null)
             {
-                return map.Camera.Scale <= PCMIdentifyScaleThreshold;
+                return mapView.Camera.Scale <= PCMIdentifyScaleThreshold;
             }
 
             return false;

@@ -368,7 +368,7 @@ namespace MelroNor
                         DeleteFeatureClass(geodatabase, featureClassName);
                     }
 
-                    SpatialReference wgs2022 = SpatialReferences.WGS84;
+                    SpatialReference wgs84 = SpatialReferences.WGS84;
 
                     //FeatureClassDescription setup and add to database
                     FieldDescription fieldObjID = FieldDescription.CreateObjectIDField();
@@ -380,13 +380,13 @@ namespace MelroNor
                         //add description paramters
                         List<FieldDescription> listFieldDescriptions = new List<FieldDescription> { fieldObjID, comments };
                         //create shape description
-                        ShapeDescription testShapeDescription = new ShapeDescription(geometryType, wgs2022);
+                        ShapeDescription shapeDescription = new ShapeDescription(geometryType, wgs84);
                         //create a feature class description object
-                        FeatureClassDescription testDescription = new FeatureClassDescription(featureClassName, listFieldDescriptions, testShapeDescription);
+                        FeatureClassDescription featureClassDescription = new FeatureClassDescription(featureClassName, listFieldDescriptions, shapeDescription);
                         //create schema builder
                         SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
                         //build featurclass
-                        schemaBuilder.Create(testDescription);
+                        schemaBuilder.Create(featureClassDescription);
                         //buld schema addition
                         bool success = schemaBuilder.Build();
                         if (!success)
@@ -401,13 +401,13 @@ namespace MelroNor
                         //add description paramters
                         List<FieldDescription> listFieldDescriptions = new List<FieldDescription> { fieldObjID, name };
                         //create shape description 
-                        ShapeDescription testShapeDescription = new ShapeDescription(geometryType, wgs2022);
+                        ShapeDescription shapeDescription = new ShapeDescription(geometryType, wgs84);
                         //create a feature class description object'
-                        FeatureClassDescription testDescription = new FeatureClassDescription(featureClassName, listFieldDescriptions, testShapeDescription);
+                        FeatureClassDescription featureClassDescription = new FeatureClassDescription(featureClassName, listFieldDescriptions, shapeDescription);
                         //create schema builder
                         SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
                         //build featurclass
-                        schemaBuilder.Create(testDescription);
+                        schemaBuilder.Create(featureClassDescription);
                         //buld schema addition
                         bool success = schemaBuilder.Build();
                         if (!success)
@@ -426,7 +426,7 @@ namespace MelroNor
         {
             try
             {
-                using (FeatureClassDefinition facilitySiteDefinition = geodatabase.GetDefinition<FeatureClassDefinition>(featureClassName))
+                using (FeatureClassDefinition definition = geodatabase.GetDefinition<FeatureClassDefinition>(featureClassName))
                 {
                 }
 
@@ -440,7 +440,7 @@ namespace MelroNor
         }
 
         //Create Polygon feature in userProject.gdb
-        public static async Task CreatePolygonFeature(string projectName, JArray coordinates)
+        public static async Task CreatePolygonFeature(string featureClassName, JArray coordinates)
         {
             string projectGDBPath = Project.Current.DefaultGeodatabasePath;
 
@@ -463,19 +463,19 @@ namespace MelroNor
                 new FileGeodatabaseConnectionPath(new Uri(projectGDBPath))))
                 {
                     //Open a featureclass from the Geodatabase by name
-                    using (FeatureClass enterpriseFeatureClass = geodatabase.OpenDataset<FeatureClass>(projectName))
+                    using (FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName))
                     {
                         //Get the featureclass definition to acquire the shape field
-                        FeatureClassDefinition facilitySiteDefinition = enterpriseFeatureClass.GetDefinition();
+                        FeatureClassDefinition definition = featureClass.GetDefinition();
                         //Apply the edit operations through ApplyEdits
                         geodatabase.ApplyEdits(() =>
                         {
                             //A row buffer to add the polygon geometry to a new feature
-                            using (RowBuffer rowBuffer = enterpriseFeatureClass.CreateRowBuffer())
+                            using (RowBuffer rowBuffer = featureClass.CreateRowBuffer())
                             {
-                                rowBuffer["name"] = projectName;
-                                rowBuffer[facilitySiteDefinition.GetShapeField()] = polygon;
-                                enterpriseFeatureClass.CreateRow(rowBuffer).Dispose();
+                                rowBuffer["name"] = featureClassName;
+                                rowBuffer[definition.GetShapeField()] = polygon;
+                                featureClass.CreateRow(rowBuffer).Dispose();
                             }
 
 
@@ -878,7 +878,7 @@ namespace MelroNor
         }
 
         // method to create a polygon feature using project comments GeoJSON (feature collection assume)
-        public static async Task CreatePolygonFeatureComments(string projectName, JArray coordinates, string comment, string geomType)
+        public static async Task CreatePolygonFeatureComments(string featureClassName, JArray coordinates, string comment, string geomType)
         {
             string projectGDBPath = Project.Current.DefaultGeodatabasePath;
 
@@ -905,19 +905,19 @@ namespace MelroNor
                     new FileGeodatabaseConnectionPath(new Uri(projectGDBPath))))
                     {
                         //Open a featureclass from the Geodatabase by name
-                        using (FeatureClass enterpriseFeatureClass = geodatabase.OpenDataset<FeatureClass>(projectName))
+                        using (FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName))
                         {
                             //Get the featureclass definition to acquire the shape field
-                            FeatureClassDefinition facilitySiteDefinition = enterpriseFeatureClass.GetDefinition();
+                            FeatureClassDefinition definition = featureClass.GetDefinition();
                             //Apply the edit operations through ApplyEdits
                             geodatabase.ApplyEdits(() =>
                             {
                             //A row buffer to add the polygon geometry to a new feature
-                            using (RowBuffer rowBuffer = enterpriseFeatureClass.CreateRowBuffer())
+                            using (RowBuffer rowBuffer = featureClass.CreateRowBuffer())
                                 {
                                 rowBuffer["Comment"] = comment;
-                                    rowBuffer[facilitySiteDefinition.GetShapeField()] = polygon;
-                                    enterpriseFeatureClass.CreateRow(rowBuffer).Dispose();
+                                    rowBuffer[definition.GetShapeField()] = polygon;
+                                    featureClass.CreateRow(rowBuffer).Dispose();
                                 }
 
                             });
@@ -944,19 +944,19 @@ namespace MelroNor
                     new FileGeodatabaseConnectionPath(new Uri(projectGDBPath))))
                     {
                         //Open a featureclass from the Geodatabase by name
-                        using (FeatureClass enterpriseFeatureClass = geodatabase.OpenDataset<FeatureClass>(projectName))
+                        using (FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName))
                         {
                             //Get the featureclass definition to acquire the shape field
-                            FeatureClassDefinition facilitySiteDefinition = enterpriseFeatureClass.GetDefinition();
+                            FeatureClassDefinition definition = featureClass.GetDefinition();
                             //Apply the edit operations through ApplyEdits
                             geodatabase.ApplyEdits(() =>
                             {
                             //A row buffer to add the point geometry to a new feature
-                            using (RowBuffer rowBuffer = enterpriseFeatureClass.CreateRowBuffer())
+                            using (RowBuffer rowBuffer = featureClass.CreateRowBuffer())
                                 {
                                 rowBuffer["Comment"] = comment;
-                                    rowBuffer[facilitySiteDefinition.GetShapeField()] = point;
-                                    enterpriseFeatureClass.CreateRow(rowBuffer).Dispose();
+                                    rowBuffer[definition.GetShapeField()] = point;
+                                    featureClass.CreateRow(rowBuffer).Dispose();
                                 }
 
                             });

@@ -396,7 +396,7 @@ namespace MelroNor
                                     .MakeSymbolReference()
                 };
 
-                FeatureLayerCreationParams myFeatureLyrCrtnParams = new FeatureLayerCreationParams(new Uri(outputPath))
+                FeatureLayerCreationParams layerParams = new FeatureLayerCreationParams(new Uri(outputPath))
                 {
                     IsVisible = true,
                     RendererDefinition = renderer
@@ -418,7 +418,7 @@ namespace MelroNor
                 }
                 else
                 {
-                    LayerFactory.Instance.CreateLayer<FeatureLayer>(myFeatureLyrCrtnParams, groupLayer);
+                    LayerFactory.Instance.CreateLayer<FeatureLayer>(layerParams, groupLayer);
                 }
 
                 groupLayer.SetExpanded(true);

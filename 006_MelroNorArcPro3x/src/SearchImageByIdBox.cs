@@ -72,7 +72,7 @@ namespace MelroNor
             Text = "";
         }
 
-        public static async Task<(List<string> extractedValues, double[] tuple)> GetFeaturesAttributes(string editBoxText)
+        public static async Task<(List<string> extractedValues, double[] extent)> GetFeaturesAttributes(string editBoxText)
         {
             WFSGetFeature featureGetter = new WFSGetFeature();
             dynamic feat = null;
