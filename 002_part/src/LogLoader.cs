@@ -60,9 +60,16 @@ namespace EntLib5Logging
             var filters = new List<ILogFilter> {onlyErrorsFilter};
             LogWriter = new LogWriter(filters, traceSources, errorSource, notProcessedSource, notProcessedSource, "Information", false, false);
 
-            if (!EventLog.SourceExists(eventSource) || !EventLog.Exists(eventLog))
+            try
             {
-                EventLog.CreateEventSource(eventSource, eventLog);
+                if (!EventLog.SourceExists(eventSource) || !EventLog.Exists(eventLog))
+                {
+                    EventLog.CreateEventSource(eventSource, eventLog);
+                }
+            }
+            catch (System.Security.SecurityException)
+            {
+                // Only an administrator may look for or create the event source; logging goes on without it
             }
             Logger.SetLogWriter(LogWriter, false);
         }
