@@ -8,7 +8,7 @@ class Program
 {
     static void Main(string[] args)
     {
-        string projectDirectory = Path.GetFullPath(args[1]);
+        string projectDirectory = Path.GetFullPath(args[1]).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         OemFactory.Configure(args[0], projectDirectory);
 
         foreach (string file in Directory.GetFiles(projectDirectory, "*", SearchOption.AllDirectories))
