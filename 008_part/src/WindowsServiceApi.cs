@@ -196,15 +196,18 @@ namespace ServiceController
 				{
 					loginAccountName = userName;
 				}
+				NativeMethods.QUERY_SERVICE_CONFIG qsc = (NativeMethods.QUERY_SERVICE_CONFIG)Marshal.PtrToStructure(config, typeof(NativeMethods.QUERY_SERVICE_CONFIG));
+				// keep the service's own or shared process type; only LocalSystem may interact with the desktop
+				UInt32 processType = qsc.dwServiceType & ~NativeMethods.SERVICE_INTERACTIVE_PROCESS;
 				UInt32 serviceType;
 				if (loginAccountName == ".\\LocalSystem")
 				{
-					serviceType = NativeMethods.SERVICE_INTERACTIVE_PROCESS | NativeMethods.SERVICE_WIN32_OWN_PROCESS;
+					serviceType = NativeMethods.SERVICE_INTERACTIVE_PROCESS | processType;
 					userPassword = string.Empty;
 				}
 				else
 				{
-					serviceType = NativeMethods.SERVICE_WIN32_OWN_PROCESS;
+					serviceType = processType;
 				}
 				ok = NativeMethods.ChangeServiceConfig(
 					service,
@@ -397,6 +400,7 @@ namespace ServiceController
 					{
 						int error = Marshal.GetLastWin32Error();
 						string errorString = new Win32Exception(error).Message;
+						Marshal.FreeHGlobal(infoPtr);
 						throw new Exception("ChangeServiceConfig2 failed with error " + error.ToString() + " : " + errorString);
 					}
 					Marshal.FreeHGlobal(infoPtr);
