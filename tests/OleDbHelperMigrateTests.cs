@@ -125,9 +125,14 @@ namespace Tests
         {
             Db source = _databases.SqliteShop();
             Db destination = _databases.Sqlite("migrated");
-            Assert.Equal(0, Migrator().Migrate(Options(source, destination)));
+            MigrateOptions options = Options(source, destination);
+            File.WriteAllText(TempFile("first.sql"), "CREATE INDEX ix_first ON item (name)");
+            File.WriteAllText(TempFile("second.sql"), "CREATE INDEX ix_second ON item (price)");
+            options.DatabaseConstraintsCreationScript = TempFile("first.sql") + ";;" + TempFile("second.sql");
+            Assert.Equal(0, Migrator().Migrate(options));
 
             Assert.False(source.DatabaseExists());
+            Assert.Equal(2L, destination.ExecuteSqlScalar("SELECT COUNT(*) FROM sqlite_master WHERE name IN ('ix_first', 'ix_second')"));
             Assert.Equal(new object[] { "pen", "ink" }, Names(destination));
             Assert.Equal(new object[] { 1.5, 2.25 }, OleDbHelperTests.Column(destination.GetDataSet().Tables["item"], "price"));
             DataTable item = destination.GetSchema().Tables["item"];

@@ -132,6 +132,10 @@ namespace Tests
             // a value keeps its own '=' signs; a SQLite database may be named before its data source
             Assert.Equal("a=b", new Db("provider=mysqlprov;server=srv;database=shop;uid=u;pwd=a=b").Password);
             Assert.Equal("/d/shop.sqlite", new Db("provider=sqlite;database=shop;data source=/d/shop.sqlite").ServerAddress);
+
+            // pooling takes yes and no as drivers do
+            Assert.True(new Db("provider=mysqlprov;server=srv;database=shop;pooling=no").DisableConnectionPooling);
+            Assert.False(new Db("provider=mysqlprov;server=srv;database=shop;pooling=yes").DisableConnectionPooling);
         }
 
         [Fact]

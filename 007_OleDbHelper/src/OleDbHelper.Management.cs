@@ -224,12 +224,17 @@ namespace OleDbHelper
                             relockDatabase = UnlockDatabase();
                         }
 
-                        openedConnection = OpenConnection(conn);
-                        objReturn = sqlCommand.ExecuteScalar();
-
-                        if (relockDatabase)
+                        try
                         {
-                            LockDatabase();
+                            openedConnection = OpenConnection(conn);
+                            objReturn = sqlCommand.ExecuteScalar();
+                        }
+                        finally
+                        {
+                            if (relockDatabase)
+                            {
+                                LockDatabase();
+                            }
                         }
                     }
                 }
@@ -785,6 +790,7 @@ namespace OleDbHelper
                     catch (Exception exception)
                     {
                         this.LogError(exception.ToString());
+                        throw;
                     }
                     finally
                     {
@@ -827,8 +833,11 @@ namespace OleDbHelper
                                 backupFileDatabaseFile.Type));
                         }
 
+                        // the second and later files of a type get a number, so that no two files are moved to one path
+                        int fileNumber = backupFileDatabaseFiles.FindAll(x => x.Type == backupFileDatabaseFile.Type).IndexOf(backupFileDatabaseFile);
+                        string fileName = this.DatabaseName + (fileNumber > 0 ? "_" + fileNumber : string.Empty) + extension;
                         getBackupFileListSql +=
-                            $", MOVE '{backupFileDatabaseFile.Name}' to '{Path.Combine(databasePath, this.DatabaseName + extension)}'";
+                            $", MOVE '{backupFileDatabaseFile.Name}' to '{Path.Combine(databasePath, fileName)}'";
                     }
 
                     break;

@@ -146,7 +146,7 @@ namespace OleDbHelper
 								break;
 							}
 
-							this.DisableConnectionPooling = !bool.Parse(value);
+							this.DisableConnectionPooling = value.ToLower() == "no" || value.ToLower() != "yes" && !bool.Parse(value);
 							break;
 						default:
 							this.connectionOptions.Add(key, value);
@@ -476,9 +476,15 @@ namespace OleDbHelper
 						if (options.ExecuteSqlOutputFile.Length > 0)
 						{
 							string tempSqlFile = Path.GetTempFileName();
-							File.WriteAllText(tempSqlFile, options.ExecuteSql);
-							source.RunSqlFile(tempSqlFile, options.ExecuteSqlOutputFile, true);
-							File.Delete(tempSqlFile);
+							try
+							{
+								File.WriteAllText(tempSqlFile, options.ExecuteSql);
+								source.RunSqlFile(tempSqlFile, options.ExecuteSqlOutputFile, true);
+							}
+							finally
+							{
+								File.Delete(tempSqlFile);
+							}
 						}
 						else
 						{
@@ -935,7 +941,7 @@ namespace OleDbHelper
 							if (outOfMemory)
 							{
 								// Move the table to the end of the list and try again later.
-								Thread.Sleep(this.WaitRetriesInSeconds);
+								Thread.Sleep(this.WaitRetriesInSeconds * 1000);
 								tableNames.Remove(strTableName);
 								tableNames.Add(strTableName);
 								removeTable = true;
@@ -1093,7 +1099,7 @@ namespace OleDbHelper
 			{
 				if (string.IsNullOrEmpty(constraintScript))
 				{
-					return;
+					continue;
 				}
 
 				LogAndDisplayMessage("Running constraints creation sql script on destination database: " + constraintScript);

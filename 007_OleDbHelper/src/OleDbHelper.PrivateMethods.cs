@@ -1011,7 +1011,7 @@ namespace OleDbHelper
                         file = new DatabaseFile
                         {
                             Type = "L",
-                            Name = DatabaseName + "_Log",
+                            Name = uniqueDatabaseName + "_Log",
                             PathFileName = databasePath + "\\" + uniqueDatabaseName + "_Log.LDF",
                             MaxSizeIn8KbPages = -1,
                             Growth = 10,

@@ -1047,6 +1047,7 @@ namespace OleDbHelper
                     AssemblyPaths.Add(directory);
                 }
 
+                AppDomain.CurrentDomain.AssemblyResolve -= OnCurrentDomainAssemblyResolve;
                 AppDomain.CurrentDomain.AssemblyResolve += OnCurrentDomainAssemblyResolve;
 
                 Assembly updateAssembly = Assembly.LoadFile(fullAssemblyFileName);

@@ -12,7 +12,12 @@ namespace OleDbHelper
     {
         public WindowWrapper(string processName)
         {
-            Handle = Process.GetProcessesByName(processName).Select(x => x.MainWindowHandle).FirstOrDefault();
+            Process[] processes = Process.GetProcessesByName(processName);
+            Handle = processes.Select(x => x.MainWindowHandle).FirstOrDefault();
+            foreach (Process process in processes)
+            {
+                process.Dispose();
+            }
         }
 
         public IntPtr Handle { get; }
