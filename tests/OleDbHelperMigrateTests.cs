@@ -207,6 +207,7 @@ namespace Tests
                 Assert.StartsWith("metadata=res://*/Shop.csdl|", entities);
                 Assert.Equal(entities, Setting("ShopEntities").ConnectionString);
                 Assert.Equal("System.Data.EntityClient", Setting("ShopEntities").ProviderName);
+                Assert.Equal(shop.ConnectionString, Setting("Connection String").ConnectionString);
             }
             finally
             {

@@ -336,6 +336,11 @@ namespace Tests
             Assert.Equal(new[] { "count_items" }, db.GetDatabaseProcedures());
             db.DeleteDatabase();
             Assert.False(db.DatabaseExists());
+
+            // a server that refuses the login is no answer that the database is missing
+            var refused = new Db($"provider=mysqlprov;server={MariaDbServer};database={db.DatabaseName};uid={MariaDbUser};pwd=wrong")
+                { DisplayRetryDialogs = false, NumberOfRetries = 1, WaitRetriesInSeconds = 0 };
+            Assert.ThrowsAny<Exception>(() => refused.DatabaseExists());
         }
 
         [Fact]

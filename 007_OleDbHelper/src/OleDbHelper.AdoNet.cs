@@ -40,7 +40,6 @@ namespace OleDbHelper
             ConnectionStringsSection connectionStringsSection = configuration.ConnectionStrings;
             connectionStringsSection.ConnectionStrings.Remove("Connection String");
             connectionStringsSection.ConnectionStrings.Add(new ConnectionStringSettings("Connection String", connectionString, providerName));
-            connectionStringsSection.ConnectionStrings.Remove("Connection String");
 
             string strEntityConnectionString = BuildEntityFrameworkConnectionString(
                 providerName,
@@ -784,11 +783,11 @@ namespace OleDbHelper
                               "SqlError Source: " + e.Source + Environment.NewLine;
             if (e.Errors.Count==0)
             {
-                logger?.LogError(strError);
+                logger?.LogInformation(strError);
             }
             else
             {
-                logger?.LogInformation(strError);
+                logger?.LogError(strError);
             }
             foreach (SqlError error in e.Errors)
             {

@@ -200,6 +200,7 @@ namespace OleDbHelper
 				catch (Exception ex)
 				{
 					LogError(ex.ToString());
+					throw;
 				}
 				finally
 				{
