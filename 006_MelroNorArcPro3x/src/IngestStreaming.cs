@@ -44,15 +44,15 @@ namespace MelroNor
             string jsonBody = JsonConvert.SerializeObject(jsonObject);
 
             // Create an HttpClient instance
-            var client = new HttpClient() { Timeout = TimeSpan.FromSeconds(50) };
+            using var client = new HttpClient() { Timeout = TimeSpan.FromSeconds(50) };
 
             // Create the content for the POST request
-            var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
+            using var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
 
             // Make the POST request
             try
             {
-                HttpResponseMessage response = await client.PostAsync(BaseURL + $"/ordering/v1/pipelines/imagery/map-ready/order?dorlavan_api_key={token}", content);
+                using HttpResponseMessage response = await client.PostAsync(BaseURL + $"/ordering/v1/pipelines/imagery/map-ready/order?dorlavan_api_key={token}", content);
 
                 //Make messagebox if order was successful
                 if (response.IsSuccessStatusCode)
