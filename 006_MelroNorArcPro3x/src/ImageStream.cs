@@ -396,7 +396,7 @@ namespace MelroNor
         {
 
             // get features inside camera extent < 50000
-            var client = new HttpClient();
+            using var client = new HttpClient();
             var requestFeatures = new HttpRequestMessage(HttpMethod.Post, apiCall);
             HttpResponseMessage response;
             try
@@ -574,7 +574,7 @@ namespace MelroNor
 
         public static async void GetArchiveImagesInExtent(string bbox, int? layerCount)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             bool collectDateCheck = ImageLoaderViewModel.dateSelected;
 
