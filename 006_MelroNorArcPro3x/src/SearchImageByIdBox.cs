@@ -321,10 +321,10 @@ namespace MelroNor
             {
                 string finalUrl = serviceUrl + cqlFilter;
 
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
 
                 httpClient.DefaultRequestHeaders.Add("Dorlavan-Api-Key", LogInWindowViewModel.ApiStreamToken);
-                HttpResponseMessage response = await httpClient.GetAsync(finalUrl);
+                using HttpResponseMessage response = await httpClient.GetAsync(finalUrl);
                 if (response.IsSuccessStatusCode)
                 {
                     if (!Directory.Exists(downloadFolderPath))
