@@ -140,6 +140,7 @@ namespace MelroNor
                 if (gLayer.Name == "Online Imagery")
                     groupLayer = gLayer;
             }
+            if (groupLayer == null) return;
 
             await QueuedTask.Run(() => MapView.Active.Map.RemoveLayer(groupLayer));
         }
