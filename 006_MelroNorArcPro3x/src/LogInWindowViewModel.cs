@@ -217,7 +217,7 @@ namespace MelroNor
                 {
                     string errMsg = "API Login Failed: JWT expired. Error: \n" + ex.Message;
                     ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(errMsg, "JWT expired", MessageBoxButton.OK, MessageBoxImage.Error);
-
+                    return null;
                 }
 
                 var tokenStatus = await response.Content.ReadAsStringAsync();
