@@ -368,7 +368,7 @@ namespace MelroNor
             ImageStream.apiToken = null;
             Module1.Current.Footprints_cc_vm?.OnLoggedOut();
 
-            ArcGIS.Desktop.Mapping.Map currentMap = MapView.Active.Map;
+            ArcGIS.Desktop.Mapping.Map currentMap = MapView.Active?.Map;
 
             if (currentMap == null)
             {
