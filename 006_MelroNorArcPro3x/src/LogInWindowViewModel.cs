@@ -723,10 +723,7 @@ namespace MelroNor
 
                 // Check if the user has Enhanced access
                 bool isEnhanced = await EnhancedEnabledCheck();
-                if (isEnhanced)
-                {
-                    Enhanced = true;
-                }
+                Enhanced = isEnhanced;
 
                 // Toggle states for Enhanced/Imagery
                 if (Enhanced)
