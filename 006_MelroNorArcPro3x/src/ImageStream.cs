@@ -386,7 +386,7 @@ namespace MelroNor
 
         private bool AdditionalImageryScaleEnabled()
         {
-            if (mapView.Camera != null)
+            if (mapView?.Camera != null)
             {
                 return mapView.Camera.Scale <= AdditionalImageryScaleThreshold;
             }
