@@ -49,15 +49,17 @@ namespace MelroNor
         // Delete Feature CLass
         public static void DeleteFeatureClass(Geodatabase geodatabase, string featureClassName)
         {
-            FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName);
-            FeatureClassDescription featureClassDescription = new FeatureClassDescription(featureClass.GetDefinition());
-            SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
-            schemaBuilder.Delete(featureClassDescription);
-            bool status = schemaBuilder.Build();
-            if (!status)
+            using (FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName))
             {
-                var errMsgs = schemaBuilder.ErrorMessages;
-                MessageBox.Show("Unable to delete FeatureClass " + featureClassName + System.Environment.NewLine + string.Join(";", errMsgs));
+                FeatureClassDescription featureClassDescription = new FeatureClassDescription(featureClass.GetDefinition());
+                SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
+                schemaBuilder.Delete(featureClassDescription);
+                bool status = schemaBuilder.Build();
+                if (!status)
+                {
+                    var errMsgs = schemaBuilder.ErrorMessages;
+                    MessageBox.Show("Unable to delete FeatureClass " + featureClassName + System.Environment.NewLine + string.Join(";", errMsgs));
+                }
             }
         }
 
