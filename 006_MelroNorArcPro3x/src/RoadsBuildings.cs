@@ -380,7 +380,8 @@ namespace MelroNor
                 return;
             }
 
-            await BuildFeatureClassUsingGpJsonToFeatures(fcName, filteredGeoJson);
+            if (!await BuildFeatureClassUsingGpJsonToFeatures(fcName, filteredGeoJson))
+                return;
 
             string projectGDBPath = Project.Current.DefaultGeodatabasePath;
             string outputPath = Path.Combine(projectGDBPath, fcName);
@@ -475,7 +476,7 @@ namespace MelroNor
             return root.ToJsonString(opts);
         }
 
-        private static async Task BuildFeatureClassUsingGpJsonToFeatures(string fcName, string geoJson)
+        private static async Task<bool> BuildFeatureClassUsingGpJsonToFeatures(string fcName, string geoJson)
         {
             string tmpPath = Path.Combine(Path.GetTempPath(), $"mgp_json_{Guid.NewGuid():N}.geojson");
             try
@@ -507,8 +508,9 @@ namespace MelroNor
                 if (result.IsFailed)
                 {
                     MessageBox.Show("JSON To Features failed. See Geoprocessing messages for details.", "GP Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
+                    return false;
                 }
+                return true;
             }
             finally
             {
