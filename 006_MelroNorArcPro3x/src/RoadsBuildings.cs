@@ -98,7 +98,8 @@ namespace MelroNor
 
                         if (!fieldExists)
                         {
-                            await AddFieldToFeatureLayer(featureLayer, FieldChangeCategory, "TEXT", 50);
+                            if (!await AddFieldToFeatureLayer(featureLayer, FieldChangeCategory, "TEXT", 50))
+                                return;
                         }
 
                         bool change = true;
@@ -135,23 +136,23 @@ namespace MelroNor
         /// <param name="fieldName"></param>
         /// <param name="fieldType"></param>
         /// <param name="fieldLength"></param>
-        public static async Task AddFieldToFeatureLayer(ArcGIS.Desktop.Mapping.FeatureLayer layer, string fieldName, string fieldType, int? fieldLength = null)
+        public static async Task<bool> AddFieldToFeatureLayer(ArcGIS.Desktop.Mapping.FeatureLayer layer, string fieldName, string fieldType, int? fieldLength = null)
         {
-            await QueuedTask.Run(async () =>
+            return await QueuedTask.Run(async () =>
             {
                 var activeMap = MapView.Active?.Map;
                 if (activeMap == null)
-                    return;
+                    return false;
 
                 var targetLayer = layer;
                 if (targetLayer == null)
-                return;
+                return false;
 
                 using (var table = targetLayer.GetTable())
                 {
                     var definition = table.GetDefinition();
                     if (definition.FindField(fieldName) != -1)
-                        return;
+                        return true;
                 }
 
                 var fieldParams = Geoprocessing.MakeValueArray(
@@ -175,6 +176,9 @@ namespace MelroNor
                     null,
                     GPExecuteToolFlags.SynchronousValidate |
                     GPExecuteToolFlags.AddToHistory);
+                if (result.IsFailed)
+                    MessageBox.Show("Add Field failed. See Geoprocessing messages for details.", "GP Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return !result.IsFailed;
             });
         }
         /// <summary>
