@@ -353,9 +353,9 @@ namespace MelroNor
             string fcName = FcNameDefault;
             string apitoken = LogInWindowViewModel.ApiStreamToken;
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
             string apiCall = $"https://api.maxar.com/insights/v1/geoserver/Maxar/wfs?version=1.0.0&request=GetFeature&typename=Maxar:brc_standard&outputFormat=application/json&bbox={bbox}&maxar_api_key={apitoken}";
-            var requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
+            using var requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
             HttpResponseMessage features;
             try
             {
@@ -370,6 +370,7 @@ namespace MelroNor
             }
 
             string geoJsonContent = await features.Content.ReadAsStringAsync();
+            features.Dispose();
 
             if (!GeoJsonHasFeatures(geoJsonContent))
             {
