@@ -442,11 +442,11 @@ namespace MelroNor
             }
             legacyImageId = idToUse;
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             string queryPath = LogInWindowViewModel.BaseURL + "/discovery/v1/search?dorlavan_api_key=" + LogInWindowViewModel.ApiStreamToken;
 
             
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, queryPath);
+            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, queryPath);
             List<KeyValuePair<string, string>> requestData = new List<KeyValuePair<string, string>>();                        
             requestData.Add(new KeyValuePair<string, string>("collections", "cloud-optimized-archive"));
             requestData.Add(new KeyValuePair<string, string>("ids", idToUse));
@@ -468,6 +468,7 @@ namespace MelroNor
            }
             
             var featureCollectionResp = await response.Content.ReadAsStringAsync();
+            response.Dispose();
             jsonResults = JsonConvert.DeserializeObject<object>(featureCollectionResp);
             dynamic numFeats = jsonResults.SelectToken("numberReturned");
             if(numFeats == 0)
