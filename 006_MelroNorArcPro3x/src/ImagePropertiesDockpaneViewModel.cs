@@ -211,7 +211,7 @@ namespace MelroNor
                 double ccPct = Math.Round(ccDec * 100.0, 1);
                 CurrentFeatureProps["cloudCover"] = ccPct.ToString();
             }
-            catch { return; }
+            catch { }
 
             // Add an age property for easier viewing in dock pane
             try
@@ -226,7 +226,7 @@ namespace MelroNor
                 CurrentFeatureProps.Add("age", age.ToString());
                 CurrentFeatureProps.Add("acquisitionDate_time", acqTime.TimeOfDay.ToString());
             }
-            catch { return; }
+            catch { }
 
             try
             {
@@ -235,7 +235,7 @@ namespace MelroNor
                 string unit = CurrentFeatureProps["groundSampleDistanceUnit"];
                 CurrentFeatureProps["groundSampleDistance"] = gsd + " " + unit;
             }
-            catch { return; }
+            catch { }
 
             // This dictionary is for displaying fields in a defined dock pane order
             Dictionary<string, string> mapper = new Dictionary<string, string>();
@@ -288,10 +288,9 @@ namespace MelroNor
                 var value = "";
                 if (CurrentFeatureProps.TryGetValue(entry.Value, out value))
                 {
-                    if (entry.Key.ToLower() == "acquisition time utc")
+                    if (entry.Key.ToLower() == "acquisition time utc" && DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTimeOffset dto))
                     {
                         // Display 24 hour time with seconds in UTC
-                        DateTimeOffset dto = DateTimeOffset.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                         value = dto.ToString("HH:mm:ss") + " UTC";
                     }
                     _featureProperties.Add(new List<string>() { entry.Key, value });
@@ -346,7 +345,7 @@ namespace MelroNor
                 double ccPct = Math.Round(ccDec * 100.0, 1);
                 CurrentFeatureProps["cloudCover"] = ccPct.ToString();
             }
-            catch { return; }
+            catch { }
 
             // Add an age property for easier viewing in dock pane
             try
@@ -361,7 +360,7 @@ namespace MelroNor
                 CurrentFeatureProps.Add("age", age.ToString());
                 CurrentFeatureProps.Add("acquisitionDate_time", acqTime.TimeOfDay.ToString());
             }
-            catch { return; }
+            catch { }
 
             try
             {
@@ -370,7 +369,7 @@ namespace MelroNor
                 string unit = CurrentFeatureProps["groundSampleDistanceUnit"];
                 CurrentFeatureProps["groundSampleDistance"] = gsd + " " + unit;
             }
-            catch { return; }
+            catch { }
 
             // This dictionary is for displaying fields in a defined dock pane order
             Dictionary<string, string> mapper = new Dictionary<string, string>();
@@ -401,10 +400,9 @@ namespace MelroNor
                 var value = "";
                 if (CurrentFeatureProps.TryGetValue(entry.Value, out value))
                 {
-                    if (entry.Key.ToLower() == "acquisition time utc")
+                    if (entry.Key.ToLower() == "acquisition time utc" && DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTimeOffset dto))
                     {
                         // Display 24 hour time with seconds in UTC
-                        DateTimeOffset dto = DateTimeOffset.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                         value = dto.ToString("HH:mm:ss") + " UTC";
                     }
                     _featureProperties.Add(new List<string>() { entry.Key, value });
@@ -477,7 +475,7 @@ namespace MelroNor
                 float roundedCcValue = (float)Math.Round(ccDec, 1);
                 CurrentFeatureProps.Add("cloudCover", roundedCcValue.ToString());
             }
-            catch { return; }
+            catch { }
 
             // Add an age property for easier viewing in dock pane
             try
@@ -492,7 +490,7 @@ namespace MelroNor
                 CurrentFeatureProps.Add("age", age.ToString());
                 CurrentFeatureProps.Add("acquisitionDate_time", acqTime.TimeOfDay.ToString());
             }
-            catch { return; }
+            catch { }
 
             try
             {
@@ -517,7 +515,7 @@ namespace MelroNor
                 }
                 CurrentFeatureProps.Add("productType", satType);
             }
-            catch { return; }
+            catch { }
 
             // This dictionary is for displaying fields in a defined dock pane order
             Dictionary<string, string> mapper = new Dictionary<string, string>();
