@@ -391,7 +391,7 @@ namespace MelroNor
                         bool success = schemaBuilder.Build();
                         if (!success)
                         {
-                            System.Windows.MessageBox.Show("Unable to create Comment FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
+                            System.Windows.MessageBox.Show("Unable to create Comment FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
                         }
                     }
                     //create project aoi featureClass
@@ -412,7 +412,7 @@ namespace MelroNor
                         bool success = schemaBuilder.Build();
                         if (!success)
                         {
-                            System.Windows.MessageBox.Show("Unable to create AOI FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
+                            System.Windows.MessageBox.Show("Unable to create AOI FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
                         }
                     }
                 }
@@ -828,7 +828,7 @@ namespace MelroNor
                 bool success = schemaBuilder.Build();
                 if (!success)
                 {
-                    System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
+                    System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
                 }
             }
             );
