@@ -819,16 +819,18 @@ namespace MelroNor
             await QueuedTask.Run(() =>
             {
                 //open the featureclass and create a description of it to delete
-                FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName);
-                FeatureClassDescription featureClassToDelete = new FeatureClassDescription(featureClass.GetDefinition());
-
-                //create a schemabuilder and add delete action, build the schemabuilder
-                SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
-                schemaBuilder.Delete(featureClassToDelete);
-                bool success = schemaBuilder.Build();
-                if (!success)
+                using (FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName))
                 {
-                    System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
+                    FeatureClassDescription featureClassToDelete = new FeatureClassDescription(featureClass.GetDefinition());
+
+                    //create a schemabuilder and add delete action, build the schemabuilder
+                    SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
+                    schemaBuilder.Delete(featureClassToDelete);
+                    bool success = schemaBuilder.Build();
+                    if (!success)
+                    {
+                        System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
+                    }
                 }
             }
             );
