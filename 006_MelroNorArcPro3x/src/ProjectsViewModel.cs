@@ -845,9 +845,9 @@ namespace MelroNor
         }
 
         //Parse JSON for comment threads and geometries, return the title, geometry and id for each comment
-        public static Dictionary<string, (string, string, string)> ExtractCommentsAndGeometry(string jsonResponse)
+        public static List<KeyValuePair<string, (string, string, string)>> ExtractCommentsAndGeometry(string jsonResponse)
         {
-            var results = new Dictionary<string, (string, string, string)>();
+            var results = new List<KeyValuePair<string, (string, string, string)>>();
             JObject jsonObject = JObject.Parse(jsonResponse);
             JArray commentThreads = (JArray)jsonObject["comment_threads"];
 
@@ -869,7 +869,7 @@ namespace MelroNor
                             string commentText = comment["comment"]?.ToString() ?? "";
                             if (!string.IsNullOrEmpty(commentText))
                             {
-                                results[commentText] = (title, geometry, id); // Store comment with geometry
+                                results.Add(new KeyValuePair<string, (string, string, string)>(commentText, (title, geometry, id))); // Store comment with geometry
                             }
                         }
                     }
