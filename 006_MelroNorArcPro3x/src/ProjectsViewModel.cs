@@ -700,6 +700,7 @@ namespace MelroNor
             {
                 Console.WriteLine("Error parsing JSON: " + ex.Message);
                 MessageBox.Show("Error parsing JSON for FeatureIds: " + ex.Message);
+                return null;
             }
 
             foreach (List<string> item in featureList)
