@@ -108,62 +108,70 @@ namespace MelroNor
         public async void GetProjects()
         {
             System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
-            string apiCallUrl = $"{LogInWindowViewModel.BaseURL}/streaming/v1/projects?dorlavan_api_key={token}";
-            Console.WriteLine($"{LogInWindowViewModel.BaseURL}/streaming/v1/projects");
-            var projectResponse = await CallProjectsAPI(apiCallUrl);
-            if (projectResponse == null)
+            try
             {
-                System.Windows.Input.Mouse.OverrideCursor = null;
-                return;
-            }
-            // Deserialize the JSON data
-            dynamic resultsProjects = JsonConvert.DeserializeObject(projectResponse);
-            var projectCount = (string)resultsProjects["total_count"].ToString();
-            int projectNumber = Convert.ToInt32(projectCount);
-            //if we get projects returned
-            if(projectNumber > 0)
-            {
-                //the default page returns 10 projects, this address runs the call again to include all projects
-                _projectsTable = new System.Data.DataTable();
-                _projectsTable.Clear();
-                _projectsTable.Columns.Add("Name", typeof(string));
-                _projectsTable.Columns.Add("Updated Date", typeof(DateTime));
-                _projectsTable.Columns.Add("Project ID", typeof(string));
-
-                string allProjectsUrl = $"{apiCallUrl}&page_size={projectNumber}";
-                var allProjectsResponse = await CallProjectsAPI(allProjectsUrl);
-                if (allProjectsResponse == null)
+                string apiCallUrl = $"{LogInWindowViewModel.BaseURL}/streaming/v1/projects?dorlavan_api_key={token}";
+                Console.WriteLine($"{LogInWindowViewModel.BaseURL}/streaming/v1/projects");
+                var projectResponse = await CallProjectsAPI(apiCallUrl);
+                if (projectResponse == null)
                 {
                     System.Windows.Input.Mouse.OverrideCursor = null;
                     return;
                 }
-
-                JObject parsedJson = JObject.Parse(allProjectsResponse);
-                JArray projects = (JArray)parsedJson["projects"];
-
-                // Iterate over the projects
-                foreach (JObject project in projects)
+                // Deserialize the JSON data
+                dynamic resultsProjects = JsonConvert.DeserializeObject(projectResponse);
+                var projectCount = (string)resultsProjects["total_count"].ToString();
+                int projectNumber = Convert.ToInt32(projectCount);
+                //if we get projects returned
+                if(projectNumber > 0)
                 {
-                    System.Diagnostics.Debug.WriteLine(project["published"].ToString());
-                    //only get published projects to display to user
-                    if(project["published"].ToString() == "True")
+                    //the default page returns 10 projects, this address runs the call again to include all projects
+                    _projectsTable = new System.Data.DataTable();
+                    _projectsTable.Clear();
+                    _projectsTable.Columns.Add("Name", typeof(string));
+                    _projectsTable.Columns.Add("Updated Date", typeof(DateTime));
+                    _projectsTable.Columns.Add("Project ID", typeof(string));
+
+                    string allProjectsUrl = $"{apiCallUrl}&page_size={projectNumber}";
+                    var allProjectsResponse = await CallProjectsAPI(allProjectsUrl);
+                    if (allProjectsResponse == null)
                     {
-                        DataRow row = _projectsTable.NewRow();
-                        row["Name"] = project["name"].ToString();
-                        row["Updated Date"] = DateTime.Parse(project["updated_date"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
-                        row["Project ID"] = project["project_id"].ToString();
-                        _projectsTable.Rows.Add(row);
+                        System.Windows.Input.Mouse.OverrideCursor = null;
+                        return;
                     }
+
+                    JObject parsedJson = JObject.Parse(allProjectsResponse);
+                    JArray projects = (JArray)parsedJson["projects"];
+
+                    // Iterate over the projects
+                    foreach (JObject project in projects)
+                    {
+                        System.Diagnostics.Debug.WriteLine(project["published"].ToString());
+                        //only get published projects to display to user
+                        if(project["published"].ToString() == "True")
+                        {
+                            DataRow row = _projectsTable.NewRow();
+                            row["Name"] = project["name"].ToString();
+                            row["Updated Date"] = DateTime.Parse(project["updated_date"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                            row["Project ID"] = project["project_id"].ToString();
+                            _projectsTable.Rows.Add(row);
+                        }
                     
 
+                    }
+                    NotifyPropertyChanged(() => ProjectsTable);
                 }
-                NotifyPropertyChanged(() => ProjectsTable);
+                else
+                {
+                    MessageBox.Show("No Projects found for your account please create one first", "Projects failure");
+                }
+                System.Windows.Input.Mouse.OverrideCursor = null;
             }
-            else
+            catch (Exception ex)
             {
-                MessageBox.Show("No Projects found for your account please create one first", "Projects failure");
+                System.Windows.Input.Mouse.OverrideCursor = null;
+                MessageBox.Show(ex.Message, "Projects failure");
             }
-            System.Windows.Input.Mouse.OverrideCursor = null;
 
             
         }
